@@ -116,6 +116,13 @@ namespace NetWorks.Helpers
             return ShowInternal(message, title, buttons, image, false, false, yesLabel, noLabel, cancelLabel).Result;
         }
 
+        public static MessageBoxResult Show(string message, string title,
+            MessageBoxButton buttons, MessageBoxImage image, string confirmText, string cancelText)
+        {
+            // A two-button question: confirmText labels Yes and cancelText labels No.
+            return Show(message, title, buttons, image, confirmText, cancelText, null);
+        }
+
         /// <summary>
         /// Each button's content is a StackPanel holding an icon at index 0 and a TextBlock at
         /// index 1, and only that TextBlock's text is replaced, so the icon stays. If the content

@@ -22,7 +22,11 @@ namespace NetWorks.Helpers;
 /// </summary>
 public static class LemonSqueezyLicenseService
 {
-    private const string ApiBase = "https://api.lemonsqueezy.com/v1/licenses";
+    /// <summary>
+    /// Settable inside the assembly so that tests can point it at a loopback stand-in
+    /// (stubs/LicenseServer); PortableAddonLicenseService calls the same API.
+    /// </summary>
+    internal static string ApiBase { get; set; } = "https://api.lemonsqueezy.com/v1/licenses";
     // Lock these to the specific NetWorks Pro product, for defense-in-depth against a key
     // from a different Lemon Squeezy product being pasted in.
     private const long ExpectedStoreId = 0;
@@ -301,12 +305,13 @@ public static class LemonSqueezyLicenseService
     }
 
     /// <summary>
-    /// Returns the nested license_key.status string, or null when any part is missing or not a
+    /// Returns the nested license_key.status string, or null when any part is missing, null or not a
     /// string, so each caller picks its own default.
     /// </summary>
     private static string? GetLicenseStatus(JsonElement root)
     {
         if (root.TryGetProperty("license_key", out var keyEl) &&
+            keyEl.ValueKind == JsonValueKind.Object &&
             keyEl.TryGetProperty("status", out var statusEl) &&
             statusEl.ValueKind == JsonValueKind.String)
             return statusEl.GetString();

@@ -18,7 +18,8 @@ namespace NetWorks.Helpers;
 /// </summary>
 public static class LicenseRecoveryClient
 {
-    private const string BaseUrl = "https://license-recovery.example";
+    /// <summary>Settable inside the assembly so that tests can point it at a loopback stand-in.</summary>
+    internal static string BaseUrl { get; set; } = "https://license-recovery.example";
     /// <summary>
     /// One client is shared by both calls, and a timeout after 15 seconds is caught and reported as
     /// a network error.

@@ -639,7 +639,7 @@ namespace NetWorks.Services
         /// </summary>
         public async Task<CommandResult> ToggleWifiConnectionAsync(string adapterName, bool isCurrentlyConnected)
         {
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
 
             // The caller's isCurrentlyConnected decides the branch; no status check is made here.
             if (isCurrentlyConnected)
@@ -673,7 +673,7 @@ namespace NetWorks.Services
         /// </summary>
         public async Task<List<WifiNetworkChoice>> GetWifiNetworkChoicesAsync(string adapterName)
         {
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
             var profilesResult = await RunCommand("netsh", $"wlan show profiles interface=\"{safeAdapterName}\"").ConfigureAwait(false);
             // Profile names come from lines labelled "All User Profile"; a failed netsh run yields
             // no saved profiles rather than an error.
@@ -754,7 +754,7 @@ namespace NetWorks.Services
                 return new CommandResult { Success = false, Error = $"The network name (SSID) contains characters (\", *, or ?) that cannot be safely processed." };
             }
 
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
             // netsh's name= argument is the profile name, so this connects using the profile saved
             // under the SSID; a refused request returns netsh's result without waiting.
             var connectResult = await RunCommand("netsh", $"wlan connect name=\"{ssid}\" interface=\"{safeAdapterName}\"").ConfigureAwait(false);
@@ -787,7 +787,7 @@ namespace NetWorks.Services
         /// </summary>
         private async Task<bool> WaitForWifiConnectedAsync(string adapterName, string ssid, TimeSpan timeout)
         {
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
             var deadline = DateTime.UtcNow + timeout;
 
             while (DateTime.UtcNow < deadline)
@@ -816,7 +816,7 @@ namespace NetWorks.Services
                 return new CommandResult { Success = false, Error = "The network name (SSID) contains characters (\", *, or ?) that cannot be safely processed." };
             }
 
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
             string safeSsid = ssid;
 
             var res = await RunCommand("netsh", $"wlan delete profile name=\"{safeSsid}\" interface=\"{safeAdapterName}\"").ConfigureAwait(false);
@@ -833,7 +833,7 @@ namespace NetWorks.Services
         /// </summary>
         public async Task<CommandResult> ConnectToNewWifiAsync(string adapterName, string ssid, string password, bool isHidden, bool isOpen)
         {
-            string safeAdapterName = EscapeForPowerShell(adapterName);
+            string safeAdapterName = adapterName; // netsh takes the name as is inside its double quotes
 
             // The SSID is written both as hex of its UTF-8 bytes and as escaped text; for example
             // "Lab" gives bytes 4C 61 62 and hex "4C6162".

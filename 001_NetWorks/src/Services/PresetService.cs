@@ -676,8 +676,8 @@ static bool _passwordScanDone = false;
         {
             var presets = await LoadPresetsAsync();
 
-            // Keep only V4 and Default presets
-            var toDelete = presets.Where(p => p.PresetType != "V4" && p.PresetType != "Default").ToList();
+            // Keep only V4 and Default presets; header items are not presets
+            var toDelete = presets.Where(p => !p.IsSeparator && p.PresetType != "V4" && p.PresetType != "Default").ToList();
 
             if (toDelete.Count > 0)
             {
@@ -1140,9 +1140,10 @@ static bool _passwordScanDone = false;
             var presets = await LoadPresetsAsync();
             
             // Empty means no user presets and no imported PuTTY/MobaXterm sessions.
-            bool hasImports = presets.Any(p => p.PresetType == "Custom" 
+            bool hasImports = presets.Any(p => !p.IsSeparator
+                                           && (p.PresetType == "Custom" 
                                            || p.PresetType == "PuTTY Import" 
-                                           || p.PresetType == "MobaXterm Import");
+                                           || p.PresetType == "MobaXterm Import"));
             return !hasImports;
         }
 

@@ -51,7 +51,7 @@ namespace NetWorks.Services
         /// one, and returns true to trust it; accepted keys are saved. Any failure sends its
         /// message both to OutputReceived and into the returned tuple.
         /// </summary>
-        public async Task<(bool Success, string ErrorMessage)> StartAsync(Func<string, bool, bool>? hostKeyCallback = null)
+        public async Task<(bool ok, string error)> StartAsync(Func<string, bool, bool>? hostKeyCallback = null)
         {
             try
             {

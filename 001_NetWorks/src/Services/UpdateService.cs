@@ -52,10 +52,12 @@ namespace NetWorks.Services
         /// A single client serves every check, so repeated checks reuse connections.
         /// </summary>
         private static readonly HttpClient _httpClient = new HttpClient();
-        private const string UpdateUrl = "https://updates.example/downloads/version.json";
-        private const string UpdateSignatureUrl = "https://updates.example/downloads/version.json.sig";
+        // The addresses and the key are settable inside the assembly only, so that tests can use a
+        // loopback stand-in (stubs/UpdateServer) and a key of their own.
+        internal static string UpdateUrl { get; set; } = "https://updates.example/downloads/version.json";
+        internal static string UpdateSignatureUrl { get; set; } = "https://updates.example/downloads/version.json.sig";
         
-        private const string RsaPublicKey = "<RSAKeyValue><Modulus>yQLcnGRXE+UtnM5UXxh8ImtnPQvEbdY4GKjydQAuEhYdTFeCjnhp5WM1X/XMF71boUxmRlleOBJT7vta41ZRWyA58oVAihZSmnO46kpIrtW3M6sgYcfNczqyNAvsq2o9ekGnmgOIe8LyfRWpCMZQ9vl/mDpzxoFqaM2PQBYC5Pn67+mwweqIWujbSAtrOZfDSIfEcrMRqxSCoSezEjG1URLppPWAa/BJTQAh1treH7Yk0Zc7JRCayUPypMgBXRHmwxoKcouj5Jibi+vgvYmWOQQyjgTEkc5XtYVGdrq+y1TDAlaSAbC5vyf23V88To8Siebpw66pkA2+0VgXbGwoYQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        internal static string RsaPublicKey { get; set; } = "<RSAKeyValue><Modulus>yQLcnGRXE+UtnM5UXxh8ImtnPQvEbdY4GKjydQAuEhYdTFeCjnhp5WM1X/XMF71boUxmRlleOBJT7vta41ZRWyA58oVAihZSmnO46kpIrtW3M6sgYcfNczqyNAvsq2o9ekGnmgOIe8LyfRWpCMZQ9vl/mDpzxoFqaM2PQBYC5Pn67+mwweqIWujbSAtrOZfDSIfEcrMRqxSCoSezEjG1URLppPWAa/BJTQAh1treH7Yk0Zc7JRCayUPypMgBXRHmwxoKcouj5Jibi+vgvYmWOQQyjgTEkc5XtYVGdrq+y1TDAlaSAbC5vyf23V88To8Siebpw66pkA2+0VgXbGwoYQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         public static async Task<UpdateInfo> CheckForUpdatesAsync()
         {

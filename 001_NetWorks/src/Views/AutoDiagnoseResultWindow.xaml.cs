@@ -166,7 +166,7 @@ namespace NetWorks.Views
             // still closes the window.
             if (string.IsNullOrEmpty(_result.AdapterName)) return;
 
-            var service = new Services.NetworkService();
+            var service = new Services.NetworkAdapterService();
             var dhcpResult = await service.SetDhcpAsync(_result.AdapterName);
             if (dhcpResult.Success)
             {
@@ -204,7 +204,7 @@ namespace NetWorks.Views
 
         private async Task RunFlushDnsAsync()
         {
-            var service = new Services.NetworkService();
+            var service = new Services.NetworkAdapterService();
             var dnsResult = await service.FlushDnsAsync();
             if (dnsResult.Success)
             {

@@ -1,7 +1,7 @@
 /*
  * Hosts terminal sessions split off from the main window inside a borderless window with its own
- * title bar. The constructor docks the first session, then wires Loaded to restore the saved
- * position and size from SettingsManager, LocationChanged and SizeChanged to store them again
+ * title bar. The constructor docks the first session, then restores the saved position and
+ * size from SettingsManager before the window is shown, wires LocationChanged and SizeChanged to store them again
  * while the window is in Normal state, and SourceInitialized to hook the native message loop. The
  * title-bar double-click, the maximize button and the system maximize and restore commands all end
  * in ToggleMaximize, whose timestamp field keeps two requests within 250 ms from cancelling each
@@ -34,8 +34,7 @@ namespace NetWorks.Views
             InnerTerminal.TabSessions.SelectedItem = initialSession;
             InnerTerminal.SetDetachedMode(true);
 
-            // Restore persisted position/size or center on parent
-            this.Loaded += (_, _) =>
+            // Restore persisted position/size or center on parent, before Show reads them
             {
                 // NaN in either coordinate means no position was stored, so the window centers on
                 // its owner; both must be real numbers before they are used.
@@ -53,7 +52,7 @@ namespace NetWorks.Views
                 // centering.
                 Width  = SettingsManager.Current.DetachedTerminalWindowWidth;
                 Height = SettingsManager.Current.DetachedTerminalWindowHeight;
-            };
+            }
 
             this.LocationChanged += (_, _) =>
             {

@@ -308,13 +308,13 @@ namespace NetWorks.Views
             {
                 NotificationService.Instance.Show(
                     "File Server Client Approval",
-                    $"Allow {req.Client} to {(req.Direction == ArmDirection.Read ? "download" : "upload")} '{req.RequestedName}'?",
+                    $"Allow {req.Client} to {(req.Direction == TransferDirection.Read ? "download" : "upload")} '{req.RequestedName}'?",
                     Models.NotificationType.Info,
                     () => { (MainWindow.Instance as dynamic)?.OpenFileServerTool(); });
 
                 // Ask the user whether this client may transfer
                 var dialogResult = ThemedMessageBox.Show(
-                    $"A client at {req.Client} is requesting to {(req.Direction == ArmDirection.Read ? "download" : "upload")}:\n\n" +
+                    $"A client at {req.Client} is requesting to {(req.Direction == TransferDirection.Read ? "download" : "upload")}:\n\n" +
                     $"\"{req.RequestedName}\"\n\nAllow this client to perform this transfer?",
                     "File Server Consent Required",
                     MessageBoxButton.YesNo,
@@ -549,7 +549,7 @@ namespace NetWorks.Views
                 {
                     Protocol = r.Protocol,
                     Client = r.Client.ToString(),
-                    DirectionText = r.Direction == ArmDirection.Read ? "Read" : "Write",
+                    DirectionText = r.Direction == TransferDirection.Read ? "Read" : "Write",
                     FileName = r.RequestedName,
                     SizeText = r.Bytes > 0 ? FormatBytes(r.Bytes) : (r.TotalBytes > 0 ? FormatBytes(r.TotalBytes) : "--"),
                     Result = r.Result,

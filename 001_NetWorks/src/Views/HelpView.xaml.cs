@@ -133,10 +133,10 @@ namespace NetWorks.Views
         /// <summary>
         /// Reads the Tag of the chosen ComboBoxItem, not its Content, so the combined item's code
         /// is "BOTH". With no selection, or a Tag that is not a string, it falls back to
-        /// OemVerificationClient.Hpe.
+        /// OemEntitlementManager.VendorHpe.
         /// </summary>
         private string SelectedOemVendor =>
-            (ComboOemVendor.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? OemVerificationClient.Hpe;
+            (ComboOemVendor.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? OemEntitlementManager.VendorHpe;
 
         /// <summary>
         /// Only the combined code gets a longer label. For example, "BOTH" expands to the

@@ -22,7 +22,7 @@ namespace NetWorks.Views
         /// <summary>
         /// Used only to switch an adapter back to DHCP when the session closes.
         /// </summary>
-        private readonly NetworkService _network = new NetworkService();
+        private readonly NetworkAdapterService _network = new NetworkAdapterService();
         /// <summary>
         /// Fallback for both launchers whenever the target IP box is empty or whitespace.
         /// </summary>

@@ -20,7 +20,7 @@ public partial class HubAdapterSelectorWindow : Window
     /// </summary>
     public HubAdapterSelectorWindow(string message) : this(message, "") { }
 
-    private readonly NetworkService _network = new();
+    private readonly NetworkAdapterService _network = new();
     public string ServiceIpToSet { get; private set; } = "";
     private readonly string _serviceIp;
 
@@ -41,7 +41,7 @@ public partial class HubAdapterSelectorWindow : Window
     {
         try
         {
-            var list = await _network.GetAdaptersAsync(false, false);
+            var list = await _network.GetAdaptersAsync();
             // The name and description checks also drop adapters of another Kind, such as one
             // named "WLAN 2".
             var ethernetOnly = list.Where(a =>

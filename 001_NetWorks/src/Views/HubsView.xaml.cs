@@ -109,8 +109,8 @@ public partial class HubsView : UserControl
                         // reconfigured, only re-read in the else branch.
                         if (!currentAdapters.Any(a => a.Name == activeAdapter.Name && a.IPv4 == serviceIp))
                         {
-                            var netService = new NetworkService();
-                            var applyResult = await netService.SetStaticIpAsync(activeAdapter.Name, serviceIp, subnetMask, gateway, "", "");
+                            var netService = new NetworkAdapterService();
+                            var applyResult = await netService.SetStaticIpAsync(activeAdapter.Name, serviceIp, subnetMask, gateway);
                             if (applyResult.Success)
                             {
                                 NetWorks.Services.NotificationService.Instance.Show(
@@ -142,7 +142,7 @@ public partial class HubsView : UserControl
                         else
                         {
                             // Already configured, refresh the active adapter
-                            var netService = new NetworkService();
+                            var netService = new NetworkAdapterService();
                             var adapters = await netService.GetAdaptersAsync();
                             var updated = adapters.FirstOrDefault(a => a.Name == activeAdapter.Name);
                             if (updated != null) IpEditorView.ActiveAdapter = updated;

@@ -1050,66 +1050,6 @@ namespace NetWorks.Views
             return LstHosts.SelectedItem as LanHostInfo;
         }
 
-        /// <summary>
-        /// Builds a Wake-on-LAN magic packet and broadcasts it. Returns false with a message for an
-        /// unknown MAC, a MAC that does not clean to 12 characters, or any parse or socket error.
-        /// </summary>
-        private static bool SendWolPacket(LanHostInfo? host, out string? errorMessage)
-        {
-            errorMessage = null;
-            // "Unknown" is the placeholder for rows found only by ping, so there is no MAC to
-            // wake.
-            if (host == null || host.MAC == "Unknown" || string.IsNullOrWhiteSpace(host.MAC))
-            {
-                errorMessage = "MAC Address is unknown. Cannot broadcast Wake-on-LAN packet.";
-                return false;
-            }
-
-            try
-            {
-                // Separators are stripped, so "aa:bb:cc:dd:ee:ff" and "AA-BB-CC-DD-EE-FF" both
-                // become "AABBCCDDEEFF".
-                string cleaned = host.MAC.Replace(":", "").Replace("-", "").ToUpper();
-                if (cleaned.Length != 12)
-                {
-                    errorMessage = "Invalid MAC Address format.";
-                    return false;
-                }
-
-                byte[] macBytes = new byte[6];
-                for (int i = 0; i < 6; i++)
-                {
-                    // Each pair of hex digits becomes one byte. A non-hex pair throws, and the
-                    // catch turns that into the error message.
-                    macBytes[i] = Convert.ToByte(cleaned.Substring(i * 2, 2), 16);
-                }
-
-                // 6 bytes of 0xFF followed by 16 copies of the 6-byte MAC: 6 + 16 × 6 = 102 bytes.
-                byte[] packet = new byte[102];
-                for (int i = 0; i < 6; i++)
-                {
-                    packet[i] = 0xFF;
-                }
-                for (int i = 1; i <= 16; i++)
-                {
-                    Array.Copy(macBytes, 0, packet, i * 6, 6);
-                }
-
-                using var client = new UdpClient();
-                client.EnableBroadcast = true;
-                // The same packet is sent to the limited broadcast address on UDP ports 9 and 7,
-                // the two ports usually used for Wake-on-LAN.
-                client.Send(packet, packet.Length, new IPEndPoint(IPAddress.Broadcast, 9));
-                client.Send(packet, packet.Length, new IPEndPoint(IPAddress.Broadcast, 7));
-                return true;
-            }
-            catch (Exception ex)
-            {
-                errorMessage = ex.Message;
-                return false;
-            }
-        }
-
         private void MnuWake_Click(object sender, RoutedEventArgs e)
         {
             // When the right click menu has multiple rows selected, broadcast Wake-on-LAN to all of them.
@@ -1126,7 +1066,7 @@ namespace NetWorks.Views
             var host = GetTargetHost(sender);
             if (host != null)
             {
-                if (SendWolPacket(host, out string? err))
+                if (WakeOnLan.TrySend(host.MAC, out string? err))
                 {
                     // The action passed with the notification navigates the app to Tools.
                     NotificationService.Instance.Show("WOL Sent", $"Sent Magic Packet to {host.IP} ({host.MAC}).", NotificationType.Success, () =>
@@ -1156,7 +1096,7 @@ namespace NetWorks.Views
             int failed = 0;
             foreach (var host in hosts)
             {
-                if (SendWolPacket(host, out _))
+                if (WakeOnLan.TrySend(host.MAC, out _))
                 {
                     sent++;
                 }

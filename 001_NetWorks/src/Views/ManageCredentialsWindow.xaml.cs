@@ -127,7 +127,8 @@ namespace NetWorks.Views
                 return;
             }
 
-            // Both lists hold the same object, so editing it in place needs no list change.
+            // Both lists hold the same object; the ListBox is refreshed after Save so an edited
+            // Name shows.
             if (ListCredentials.SelectedItem is HubCredential existing)
             {
                 existing.Name = name;
@@ -148,6 +149,7 @@ namespace NetWorks.Views
             }
 
             SettingsManager.Save();
+            ListCredentials.Items.Refresh();
             ThemedDialog.Show("Credential saved securely.", "Vault Success", MessageBoxButton.OK, MessageBoxImage.Information);
             // Clearing the selection runs SelectionChanged, which blanks the fields; the explicit
             // clearing below covers a new credential, where nothing was selected and no event

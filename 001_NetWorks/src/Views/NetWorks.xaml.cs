@@ -1,8 +1,8 @@
 /*
  * Handles the diagnostics tab's actions: it routes a global Enter press to Ping or Port Test,
- * splits a pasted URL or host:port into the target, HTTPS and port boxes, and opens the target in
- * the default browser. It also runs ARP and traceroute in the main terminal and toggles MTR. Every
- * action handler reads the trimmed target box, rejects an empty value, and then passes it through
+ * splits a pasted URL or host:port into the target, HTTPS and port boxes. It also runs ARP and
+ * traceroute in the main terminal and toggles MTR. Every action handler reads the trimmed target
+ * box, rejects an empty value, and then passes it through
  * ValidateTarget before anything is launched. MTR state lives in _isMtrRunning, and ping processes
  * are owned by _diagnostics. ParseTargetInput rewrites the same boxes these handlers later read.
  */
@@ -30,7 +30,7 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace NetWorks.Views
 {
-    public partial class NetworkDiagnosticsView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class NetworkDiagnosticsView : System.Windows.Controls.UserControl
     {
 		/// <summary>
 		/// Handle a global Enter press from MainWindow while this tab is active. If the
@@ -141,54 +141,6 @@ namespace NetWorks.Views
 
 
         #region Global PuTTY & VNC Launcher Methods
-
-        internal async void BtnOpenBrowser_Click(object sender = null, RoutedEventArgs e = null)
-        {
-            try
-            {
-                string target = TargetIpBox.Text.Trim();
-                // An empty or non-numeric port becomes 0, which is then treated like a default
-                // port.
-                int port = int.TryParse(PortBox.Text.Trim(), out int p) ? p : 0;
-                bool isHttps = UseHttpsCheck.IsChecked == true;
-
-                if (string.IsNullOrEmpty(target))
-                {
-                    LogService.Instance.WriteLogAsync("Please configure the target IP and port above first.", LogLevel.WARNING, false);
-                    MainWindow.Instance.SetStatus("Enter a target IP or hostname before opening a browser.");
-                    return;
-                }
-
-                if (!ValidateTarget(target, "Open Browser")) return;
-
-                string protocol = isHttps ? "https" : "http";
-                string portStr = (port == 80 || port == 443 || port == 0) ? "" : $":{port}";
-                string url = $"{protocol}://{target}{portStr}";
-
-                LogService.Instance.WriteLogAsync($"Opening default browser directly to target environment: {url}", LogLevel.INFO, false);
-                MainWindow.Instance.SetStatus("Opening browser...");
-
-                /// Open natively to user environment using direct ProcessStartInfo execution
-                ProcessStartInfo psi = new ProcessStartInfo
-                {
-                    FileName = url,
-                    UseShellExecute = true
-                };
-                // Process.Start can return null when the shell hands the URL to an already running
-                // process; otherwise the handler stays pending until that process exits.
-                using (Process p1 = Process.Start(psi))
-                {
-                    if (p1 != null) await p1.WaitForExitAsync().ConfigureAwait(false);
-                }
-            }
-            catch (Exception ex)
-            {
-                // Any failure to start the handler, such as no program registered for the scheme,
-                // ends here and is reported in both the log and the status bar.
-                LogService.Instance.WriteLogAsync($"Failed to launch system default browser: {ex.Message}", LogLevel.ERROR, false);
-                MainWindow.Instance.SetStatus($"Failed to open browser: {ex.Message}");
-            }
-        }
 
         public void StopPingProcess()
         {

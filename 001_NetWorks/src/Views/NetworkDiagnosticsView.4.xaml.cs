@@ -7,7 +7,6 @@
  * the terminal. The clicked button stays disabled from just before the check until the finally
  * block.
  */
-using NetWorks.Config;
 using NetWorks.Helpers;
 using NetWorks.Models;
 using NetWorks.Services;
@@ -121,7 +120,7 @@ public partial class NetworkDiagnosticsView : UserControl
             // The result is only reported; a failed check does not stop the ping command below
             // from running.
             await LogService.Instance.WriteLogAsync("Ping Check: " + target + " " + statusLog, isReachable ? LogLevel.SUCCESS : LogLevel.WARNING, false, null);
-            UpdateGlobalStatus(isReachable ? "PING SUCCESS" : "PING " + statusLog, isReachable ? NotificationType.SUCCESS : NotificationType.ERROR);
+            UpdateGlobalStatus(isReachable ? "PING SUCCESS" : "PING " + statusLog, isReachable ? NotificationType.Success : NotificationType.Error);
 
             // standardCmd uses -t to keep pinging until stopped and feeds the continuous session;
             // silentCmd has no -t and goes to the terminal.

@@ -221,8 +221,8 @@ public partial class NetworkDiagnosticsView : UserControl
             // The preset matches when the typed target equals its target, IP address, URL or name.
             // Only this path supplies a private key file.
             var creds = _currentPreset.GetEffectiveCredentials();
-            rawUser = creds.username;
-            rawPass = creds.password;
+            rawUser = creds.Username;
+            rawPass = creds.Password;
             keyPath = _currentPreset.PrivateKeyFile;
             resolved = true;
         }

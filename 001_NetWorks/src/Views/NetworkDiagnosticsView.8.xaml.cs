@@ -103,6 +103,10 @@ namespace NetWorks.Views
                 // Enter now triggers Ping rather than the port test.
                 BtnPing.IsDefault = true;
                 BtnTestPort.IsDefault = false;
+
+                // Sync terminal availability
+                UpdateTerminalButtonState();
+                UpdateOpenBrowserButtonState();
             }
             catch (Exception ex)
             {

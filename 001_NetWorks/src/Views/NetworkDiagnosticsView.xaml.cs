@@ -11,7 +11,6 @@
  */
 using NetWorks.Models;
 using NetWorks.Services;
-using NetWorks.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,7 +18,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Windows;
-using SharpVectors.Converters;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -104,7 +102,7 @@ namespace NetWorks.Views
         string _lastPredictedTarget = null;
         
         // Network Service for resets
-        NetworkService _networkService;
+        NetworkAdapterService _networkService;
         bool _isMtrRunning = false;
         CancellationTokenSource _mtrCts;
         const int MaxGraphPoints = 80;
@@ -126,7 +124,7 @@ namespace NetWorks.Views
             InitializeComponent();
             _diagnostics = new DiagnosticsService();
             _toolService = new ToolService();
-            _networkService = new NetworkService();
+            _networkService = new NetworkAdapterService();
 
             // Bind IP Textbox
             TargetIpBox.TextChanged += (s, e) => CurrentTarget = TargetIpBox.Text.Trim();
@@ -211,66 +209,6 @@ namespace NetWorks.Views
             PresetService.PresetApplied -= OnPresetApplied;
             PresetService.PresetSelected -= OnPresetApplied;
             IpEditorView.ActiveAdapterChanged -= OnActiveAdapterChanged;
-        }
-
-        /// <summary>
-        /// Order matters here. The preset, or without one an adapter prediction, fills the box
-        /// first, and the static values fill only boxes still empty afterwards, so a preset wins
-        /// over stored state. The browser list is awaited before a browser is selected, because
-        /// SelectBrowserByName matches against the loaded items. Output subscriptions are made only
-        /// after that await, and a deferred reset runs last so it overrides everything before it.
-        /// </summary>
-        async void NetworkDiagnosticsView_Loaded(object sender, RoutedEventArgs e)
-        {
-            if (!IsLoaded) return; 
-
-            // Load preset
-            _currentPreset = PresetService.GetLast();
-            if (_currentPreset != null)
-            {
-                System.Diagnostics.Debug.WriteLine($"[DEBUG] Loading preset on Loaded: {_currentPreset.Name}");
-                OnPresetApplied(_currentPreset);
-            }
-            else
-            {
-                System.Diagnostics.Debug.WriteLine("[DEBUG] No preset, calling PredictTargetFromAdapter");
-                PredictTargetFromAdapter();
-            }
-
-            // Load persistent settings if not already set by preset
-            if (string.IsNullOrEmpty(TargetIpBox.Text)) TargetIpBox.Text = CurrentTarget;
-            if (string.IsNullOrEmpty(PortBox.Text)) PortBox.Text = CurrentPort;
-            // The HTTPS check is always taken from static state; after a preset this agrees,
-            // because OnPresetApplied copied the check into CurrentHttps.
-            UseHttpsCheck.IsChecked = CurrentHttps;
-
-            // Populate browsers
-            BrowserSelector.ItemsSource = await BrowserLauncher.GetAvailableBrowsersAsync();
-            if (!string.IsNullOrEmpty(CurrentBrowser)) SelectBrowserByName(CurrentBrowser);
-
-
-            System.Diagnostics.Debug.WriteLine($"[DEBUG] Back in Loaded, TargetIpBox.Text = '{TargetIpBox.Text}'");
-            
-            // Subscribe to events
-            DiagnosticsService.OutputReceived += OnOutputReceived;
-            DiagnosticsService.ErrorReceived += OnOutputReceived;
-            TerminalService.GlobalOutputReceived += OnOutputReceived;
-            
-            // Sync terminal availability
-            UpdateTerminalButtonState();
-            UpdateOpenBrowserButtonState();
-
-            // Apply any deferred reset
-            if (_pendingReset)
-            {
-                // The flags are cleared before the call so that ResetToDefaults, now seeing
-                // IsLoaded true, does the reset instead of storing it again.
-                _pendingReset = false;
-                var adapter = _pendingResetAdapter;
-                _pendingResetAdapter = null;
-                // Re-call logic or just call itself now that we are loaded
-                ResetToDefaults(adapter);
-            }
         }
 
         /// <summary>
@@ -377,7 +315,7 @@ namespace NetWorks.Views
                 if (active == null)
                 {
                     NetWorks.Services.LogService.Instance.WriteLogAsync($"[DEBUG] No active adapter, fetching adapter list...", NetWorks.Services.LogLevel.DEBUG);
-                    var adapters = new List<NetWorks.Models.NetworkAdapterInfo>();
+                    var adapters = await _networkService.GetAdaptersAsync();
                     NetWorks.Services.LogService.Instance.WriteLogAsync($"[DEBUG] Found {adapters.Count} adapters", NetWorks.Services.LogLevel.DEBUG);
 
                     // Skips addresses starting with 169.254, the IPv4 link-local range a host
@@ -463,7 +401,7 @@ namespace NetWorks.Views
                             if (NetWorks.Helpers.IpEditorRefreshHelper.ShouldUpdateDiagnosticsTarget(
                                     TargetIpBox.Text,
                                     _lastPredictedTarget,
-                                    presetActive: _currentPreset != null,
+                                    isPresetActive: _currentPreset != null,
                                     refresh))
                             {
                                 // Recording the written value lets later predictions recognise the

@@ -22,9 +22,9 @@ namespace NetWorks.Views;
 /// Per-adapter binding manager (the NetWorks counterpart to Windows' "NIC
 /// Properties" adapter dialog): lets the user switch individual protocol/
 /// service bindings on or off for one adapter. Reads the live binding state
-/// from <see cref="NetworkService.GetAdapterBindingsAsync"/>, and writes
+/// from <see cref="NetworkAdapterService.GetAdapterBindingsAsync"/>, and writes
 /// individual changes back via
-/// <see cref="NetworkService.SetAdapterBindingAsync"/>.
+/// <see cref="NetworkAdapterService.SetAdapterBindingAsync"/>.
 /// </summary>
 public partial class NicPropertiesWindow : Window
 {
@@ -33,7 +33,7 @@ public partial class NicPropertiesWindow : Window
     /// adapter.
     /// </summary>
     private readonly string _adapterName;
-    private readonly NetworkService _networkService = new();
+    private readonly NetworkAdapterService _networkService = new();
     /// <summary>
     /// The checkbox template binds Enabled two-way, so user toggles edit these items directly.
     /// Clear and Add keep the same instance, so the ItemsSource set in the constructor stays valid.

@@ -1305,7 +1305,7 @@ namespace NetWorks.Views
 
             string applyKey = $"{ipInput}/{prefix}";
             bool feedbackForCurrentInput = _applyFeedbackKey == applyKey
-                                           && PanelPcAddressFeedback.Visibility == Visibility.Visible;
+                                           && TxtPcAddressFeedback.Visibility == Visibility.Visible;
 
             // Stays null unless the input is a complete, acceptable IPv4 address; later steps use
             // null to skip address-dependent checks.
@@ -1374,11 +1374,11 @@ namespace NetWorks.Views
                 TxtPcAddressFeedback.Visibility = Visibility.Visible;
             }
 
-            // adapterAddressDiffers is passed as assumeAddressWillBeCorrected because Start
+            // adapterAddressDiffers is passed as addressWillBeApplied because Start
             // applies the typed address before arming whenever they differ.
             var adapterProblems = AdapterEligibility.Problems(
                 fact,
-                assumeAddressWillBeCorrected: adapterAddressDiffers,
+                addressWillBeApplied: adapterAddressDiffers,
                 allowVirtualNics: NetWorks.Helpers.AppMode.AllowVirtualNicsForDhcp);
             problems.AddRange(adapterProblems);
 

@@ -28,7 +28,7 @@ namespace NetWorks.Views {
         /// <summary>
         /// Used only by the Finish handler to switch the adapter back to DHCP.
         /// </summary>
-        private readonly NetworkService _network = new();
+        private readonly NetworkAdapterService _network = new();
 
         public PowerStoreHubView() {
             InitializeComponent();

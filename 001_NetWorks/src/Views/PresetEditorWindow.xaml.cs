@@ -32,7 +32,7 @@ namespace NetWorks.Views
         /// One instance serves all binding scans this dialog makes; it is used only by
         /// LoadNicPropertiesForEditorAsync.
         /// </summary>
-        private readonly NetworkService _networkService = new();
+        private readonly NetworkAdapterService _networkService = new();
         /// <summary>
         /// Bound as the checkbox list's ItemsSource, so Add and Clear show up in the UI
         /// immediately, and the TwoWay Enabled binding writes ticks straight into these items.
@@ -101,6 +101,7 @@ namespace NetWorks.Views
                         NoteAlertLevel = existingPreset.NoteAlertLevel ?? "Standard",
                         Group = existingPreset.Group ?? "",
                         IsDefault = existingPreset.IsDefault,
+                        ShowInTrayQuickPresets = existingPreset.ShowInTrayQuickPresets,
                         Username = existingPreset.Username,
                         EncryptedPassword = existingPreset.EncryptedPassword,
                         VaultCredentialId = existingPreset.VaultCredentialId,
@@ -140,6 +141,9 @@ namespace NetWorks.Views
                 Preset = new PresetItem();
                 _originalPreset = new PresetItem();
                 this.Title = "New Preset";
+                // A caller may prefill Preset after construction (target, notes, browser), so the
+                // form is filled once the window loads.
+                Loaded += (s, e) => PopulateFields();
             }
 
             // Lock Pasting to the Target Field
@@ -724,7 +728,8 @@ namespace NetWorks.Views
             if (TxtSshKey.Text.Trim() != (_originalPreset?.PrivateKeyFile ?? "")) return true;
 
             string currBrowser = "";
-            if (CmbBrowser.SelectedItem is string s) currBrowser = s;
+            // The placeholder item is stored as an empty string, as Save does.
+            if (CmbBrowser.SelectedItem is string s) currBrowser = s == "Default Browser" ? "" : s;
             if (currBrowser != (_originalPreset?.Browser ?? "")) return true;
 
             string currAlert = "Standard";

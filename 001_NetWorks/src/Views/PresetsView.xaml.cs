@@ -22,7 +22,7 @@ namespace NetWorks.Views
 {
     public partial class PresetsView : UserControl
     {
-        private NetworkService _network;
+        private NetworkAdapterService _network;
         /// <summary>
         /// The single service instance that every load, save, delete, import, restore and default
         /// change goes through; it also supplies the presets file path that Backup copies.
@@ -53,7 +53,7 @@ namespace NetWorks.Views
         public PresetsView()
         {
             InitializeComponent();
-            _network = new NetworkService();
+            _network = new NetworkAdapterService();
             _presetService = new PresetService();
             _log = LogService.Instance;
 
@@ -152,14 +152,16 @@ namespace NetWorks.Views
         }
 
         /// <summary>
-        /// Only logs. It also fires with a null SelectedItem when LoadData clears the selection,
-        /// and the type test skips that case.
+        /// Announces the selection (the IP editor shows the preset, diagnostics takes its target);
+        /// nothing is applied until Set IP. It also fires with a null SelectedItem when LoadData
+        /// clears the selection, and the type test skips that case.
         /// </summary>
         private void MainPresetSelector_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (MainPresetSelector.SelectedItem is PresetItem selected)
+            if (MainPresetSelector.SelectedItem is PresetItem selected && !selected.IsSeparator)
             {
                 _log.WriteLogAsync($"Preset selected in editor: {selected.Name} (Application deferred)", LogLevel.DEBUG);
+                PresetService.NotifyPresetSelected(selected);
             }
         }
 

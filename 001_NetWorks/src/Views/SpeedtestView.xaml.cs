@@ -27,12 +27,12 @@ namespace NetWorks.Views
     {
         // Backing store kept at class level so it outlives individual instances
         // (navigating away from the Tools tab and back will create a new SpeedtestView instance)
-        private static readonly ObservableCollection<NetWorks.Helpers.SavedSpeedtestResult> _sharedHistory = new ObservableCollection<NetWorks.Helpers.SavedSpeedtestResult>();
+        private static readonly ObservableCollection<NetWorks.Models.SavedSpeedtestResult> _sharedHistory = new ObservableCollection<NetWorks.Models.SavedSpeedtestResult>();
         /// <summary>
         /// Instance alias for the static collection, so the grid in every instance binds to the
         /// same list that LoadHistory refills.
         /// </summary>
-        private ObservableCollection<NetWorks.Helpers.SavedSpeedtestResult> _history => _sharedHistory;
+        private ObservableCollection<NetWorks.Models.SavedSpeedtestResult> _history => _sharedHistory;
         private string _speedtestPath;
         /// <summary>
         /// Non-null only while a run is in progress; HandleStall and CancelTest kill and dispose
@@ -494,7 +494,13 @@ namespace NetWorks.Views
                 string type = typeProp.GetString() ?? "";
 
                 double progressPercent = 0;
-                if (root.TryGetProperty("progress", out var pProp))
+                // The CLI puts progress inside the phase's own object ("download": {..., "progress": 0.42});
+                // the top level is kept as a fallback.
+                JsonElement pProp = default;
+                bool hasProgress = (root.TryGetProperty(type, out var phase) && phase.ValueKind == JsonValueKind.Object
+                                    && phase.TryGetProperty("progress", out pProp))
+                                   || root.TryGetProperty("progress", out pProp);
+                if (hasProgress)
                 {
                     // Progress arrives as a fraction. For example, 0.42 becomes 42, which switches
                     // the bar from indeterminate to 42%. Without the property, the status text

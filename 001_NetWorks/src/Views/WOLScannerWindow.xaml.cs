@@ -34,7 +34,7 @@ namespace NetWorks.Views
         /// Called only when at least one new device was saved, so the owner can reload its list.
         /// </summary>
         private readonly Action _onScanCompleted;
-        private readonly NetworkService _network = new NetworkService();
+        private readonly NetworkAdapterService _network = new NetworkAdapterService();
         private bool _isScanning;
         /// <summary>
         /// One source per scan; CancelScan cancels, disposes and clears it, so it is null whenever
@@ -56,7 +56,7 @@ namespace NetWorks.Views
         {
             try
             {
-                var adapters = await _network.GetAdaptersAsync(false, false);
+                var adapters = await _network.GetAdaptersAsync();
                 ComboAdapters.ItemsSource = adapters;
                 if (adapters.Count > 0)
                 {
@@ -196,6 +196,8 @@ namespace NetWorks.Views
                 netBytes[0] = localBytes[0];
                 netBytes[1] = localBytes[1];
                 netBytes[2] = localBytes[2];
+                // The ARP filter below checks against the mask too, so it must narrow with the sweep.
+                maskBytes = new byte[] { 255, 255, 255, 0 };
                 prefixLength = 24;
             }
 
@@ -367,7 +369,7 @@ namespace NetWorks.Views
                 if (!SettingsManager.Current.SavedWOLDevices.Any(d => d.MacAddress.Equals(target.MacAddress, StringComparison.OrdinalIgnoreCase)))
                 {
                     string vendor = OuiVendorLookup.Lookup(target.MacAddress);
-                    string name = vendor != null
+                    string name = !string.IsNullOrEmpty(vendor)
                         ? $"{vendor} Device ({target.IpAddress})"
                         : $"Discovered Device ({target.IpAddress})";
                     SettingsManager.Current.SavedWOLDevices.Add(new SavedWOLDevice

@@ -30,7 +30,7 @@ namespace NetWorks.Views
         /// every reload targets the adapter the dialog opened for.
         /// </summary>
         private readonly string _adapterName;
-        private readonly NetworkService _service = new NetworkService();
+        private readonly NetworkAdapterService _service = new NetworkAdapterService();
 
         /// <summary>The SSID to connect to (or, for a hidden network, the name entered).</summary>
         public string SelectedSsid { get; private set; }

@@ -63,7 +63,7 @@ public static class FileServerGuardRules
         if (now is null) return "The network adapter was removed.";
         if (!now.IsUp) return "The cable was unplugged or the adapter went down.";
         if (now.PrimaryAddress is not { } p || armed.PrimaryAddress is not { } a
-            || !p.Address.Equals(a.Address) || !p.Mask.Equals(a.Mask))
+            || !p.Ip.Equals(a.Ip) || !p.Mask.Equals(a.Mask))
             return "The adapter's IP address or subnet mask changed.";
         return null;
     }

@@ -21,6 +21,9 @@ namespace NetWorks.Services.MicroDhcp;
 /// </summary>
 public static class AdapterEligibility
 {
+    /// <summary>AF_INET, the IPv4 address family for the iphlpapi notification calls.</summary>
+    internal const ushort AfInet = 2;
+
     /// <summary>What kind of adapter this is, by name and description (REQ-277).</summary>
     public static AdapterKind KindOf(AdapterFacts f) =>
         AdapterClassifier.Classify(f.Name, f.Description,

@@ -28,6 +28,9 @@ public sealed class DhcpPacket
     /// </summary>
     public const int MaxOptions = 64;           // bounds a crafted option loop
 
+    /// <summary>BOOTP op codes: a client request and a server reply.</summary>
+    public const byte BootRequestOp = 1, BootReplyOp = 2;
+
     // DHCP message types (option 53).
     public const byte Discover = 1, Offer = 2, Request = 3, Decline = 4,
                       Ack = 5, Nak = 6, Release = 7, Inform = 8;

@@ -224,7 +224,7 @@ public sealed class LeasePolicy
                     return new PolicyResult(Build(m, DhcpPacket.Ack), PolicyEvent.Acked, $"ACK {PoolIp}");
                 }
                 var nak = Build(m, DhcpPacket.Nak);
-                return new PolicyResult(nak, PolicyEvent.Rejected, $"NAK (client asked for {asked?.ToString() ?? "nothing"})");
+                return new PolicyResult(nak, PolicyEvent.Nak, $"NAK (client asked for {asked?.ToString() ?? "nothing"})");
             }
 
             case DhcpPacket.Release:

@@ -49,7 +49,7 @@ public static class GuardRules
         // different mask still aborts.
         if (now.PrimaryAddress is null
             || armed.PrimaryAddress is null
-            || !now.PrimaryAddress.Value.Address.Equals(armed.PrimaryAddress.Value.Address)
+            || !now.PrimaryAddress.Value.Ip.Equals(armed.PrimaryAddress.Value.Ip)
             || !now.PrimaryAddress.Value.Mask.Equals(armed.PrimaryAddress.Value.Mask))
         {
             return "The adapter's IP address or subnet mask changed.";

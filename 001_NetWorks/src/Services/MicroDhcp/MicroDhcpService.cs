@@ -230,7 +230,7 @@ namespace NetWorks.Services.MicroDhcp
                 var facts = _d.Snapshot(adapterName);
                 if (facts == null) return await Abort(session, $"Adapter '{adapterName}' was not found.");
 
-                var problems = AdapterEligibility.Problems(facts, requireDhcpClient: false, options.AllowVirtualNics);
+                var problems = AdapterEligibility.Problems(facts, addressWillBeApplied: false, options.AllowVirtualNics);
                 if (problems.Count > 0) return await Abort(session, "This adapter cannot be used: " + string.Join(" ", problems));
 
                 var warnings = AdapterEligibility.OverlapWarnings(facts, _d.AllAdapters());
