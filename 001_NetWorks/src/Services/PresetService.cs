@@ -970,9 +970,7 @@ static bool _passwordScanDone = false;
                 // Trial/Free tier limit is capped at 2 custom presets
                 if (!LicenseManager.IsPro && customCount >= 2)
                 {
-                    // Dispatcher.Invoke runs the prompt on the UI thread, since the awaits above
-                    // may resume on another thread.
-                    Application.Current.Dispatcher.Invoke(() => LicenseManager.ShowUpgradePrompt("Unlimited Custom Presets"));
+                    ShowUpgradePromptOnUiThread();
                     return;
                 }
             }
@@ -988,6 +986,14 @@ static bool _passwordScanDone = false;
             // The full merged list is written, defaults included.
             await SaveAllAsync(presets);
         }
+
+        /// <summary>
+        /// Dispatcher.Invoke runs the prompt on the UI thread, since the awaits in SavePresetAsync
+        /// may resume on another thread. A method of its own, so WPF is loaded only for the prompt.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void ShowUpgradePromptOnUiThread() =>
+            Application.Current.Dispatcher.Invoke(() => LicenseManager.ShowUpgradePrompt("Unlimited Custom Presets"));
 
         /// <summary>
         /// Deleting a default's name removes it from the file, but the next load re-seeds it from
