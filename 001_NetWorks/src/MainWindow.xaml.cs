@@ -79,15 +79,13 @@ public partial class MainWindow : Window
 
     // ── Pages ──────────────────────────────────────────────────────────────────────────
 
+    /// <summary>Shows that page and hides the others; hidden pages stay loaded, so their work goes on.</summary>
     private void ShowPage(string name)
     {
-        if (!_pages.TryGetValue(name, out var page))
-        {
-            page = CreatePage(name);
-            if (page == null) return;
-            _pages[name] = page;
-        }
-        PageHost.Content = page;
+        var page = Page<FrameworkElement>(name);
+        if (page == null) return;
+        foreach (UIElement child in PageHost.Children)
+            child.Visibility = child == page ? Visibility.Visible : Visibility.Collapsed;
         if (name == "Tools") _toolsView?.ResetToMainGrid();
     }
 
@@ -135,15 +133,18 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>The page of that name, created (hidden) the first time it is asked for.</summary>
     private T Page<T>(string name) where T : FrameworkElement
     {
-        if (!_pages.ContainsKey(name))
+        if (!_pages.TryGetValue(name, out var page))
         {
-            var page = CreatePage(name);
+            page = CreatePage(name);
             if (page == null) return null;
+            page.Visibility = Visibility.Collapsed;
             _pages[name] = page;
+            PageHost.Children.Add(page);
         }
-        return _pages[name] as T;
+        return page as T;
     }
 
     public async void RefreshAllViews(bool resetSelection)

@@ -167,40 +167,12 @@ namespace NetWorks.Views
                 return;
             }
 
-            int ipInt = (bytes[0] << 24) | (bytes[1] << 16) | (bytes[2] << 8) | bytes[3];
-            uint maskInt = (uint)(prefix == 0 ? 0 : (0xFFFFFFFF << (32 - prefix)));
-
-            string maskStr = $"{(maskInt >> 24) & 0xFF}.{(maskInt >> 16) & 0xFF}.{(maskInt >> 8) & 0xFF}.{maskInt & 0xFF}";
-            uint networkInt = (uint)ipInt & maskInt;
-            uint broadcastInt = networkInt | ~maskInt;
-
-            string networkStr = $"{(networkInt >> 24) & 0xFF}.{(networkInt >> 16) & 0xFF}.{(networkInt >> 8) & 0xFF}.{networkInt & 0xFF}";
-            string broadcastStr = $"{(broadcastInt >> 24) & 0xFF}.{(broadcastInt >> 16) & 0xFF}.{(broadcastInt >> 8) & 0xFF}.{broadcastInt & 0xFF}";
-
-            long numHosts = 0;
-            string rangeStr = "";
-
-            // /32 is one address and /31 counts both of its addresses as usable, so neither case
-            // subtracts the network and broadcast addresses.
-            if (prefix == 32)
-            {
-                numHosts = 1;
-                rangeStr = networkStr;
-            }
-            else if (prefix == 31)
-            {
-                numHosts = 2;
-                rangeStr = networkStr + " - " + broadcastStr;
-            }
-            else
-            {
-                numHosts = (1L << (32 - prefix)) - 2;
-                uint startInt = networkInt + 1;
-                uint endInt = broadcastInt - 1;
-                string startStr = $"{(startInt >> 24) & 0xFF}.{(startInt >> 16) & 0xFF}.{(startInt >> 8) & 0xFF}.{startInt & 0xFF}";
-                string endStr = $"{(endInt >> 24) & 0xFF}.{(endInt >> 16) & 0xFF}.{(endInt >> 8) & 0xFF}.{endInt & 0xFF}";
-                rangeStr = startStr + " - " + endStr;
-            }
+            var subnet = SubnetCalculation.Calculate(bytes, prefix);
+            string maskStr = subnet.Mask;
+            string networkStr = subnet.Network;
+            string broadcastStr = subnet.Broadcast;
+            string rangeStr = subnet.Range;
+            long numHosts = subnet.UsableHosts;
 
             // Both layouts' outputs are written in either mode, so switching modes shows results
             // already in step with the inputs.
