@@ -182,10 +182,9 @@ public partial class MainWindow : Window
     public void ActivateCustomHubRunner(string hubId)
     {
         if (!HubRegistryService.EnsureLaunchAllowed(hubId)) return;
-        var runner = Page<CustomHubRunnerView>("CustomHub");
-        if (runner == null) return;
-        runner.LoadHub(hubId);
         ActivateHub(null, "CustomHub", () => _viewModel.IsCustomHubActive = true);
+        // After navigating: a hub that fails to load sends the user back to Hubs.
+        Page<CustomHubRunnerView>("CustomHub")?.LoadHub(hubId);
     }
 
     /// <summary>Opens the designer on that hub, or on a new one for null; Preview is gated inside it.</summary>

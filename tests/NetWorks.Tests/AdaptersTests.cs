@@ -1,9 +1,9 @@
 /*
  * Tests of the adapters area's logic: adapter kinds and the list's visibility rule, the netsh /
  * ipconfig / powershell jobs of NetworkAdapterService run against the recording stand-ins in
- * stubs/WindowsCommands, presets saved, backed up and restored in the test data folder with the free
- * limit, the snapshot history and revert preview, NicPreview, the IP editor's refresh rule,
- * SecurityValidator's refusals and the mended slips.
+ * stubs/WindowsCommands, presets saved, imported, backed up and restored in the test data folder
+ * with the free limit, the snapshot history and revert preview, NicPreview, the IP editor's refresh
+ * rule, SecurityValidator's refusals and the mended slips.
  */
 using System.IO;
 using System.Linq;
@@ -153,6 +153,25 @@ namespace NetWorks.Tests
         }
 
         [Fact]
+        public async Task Service_DisablesRenamesAndResetsTheStack()
+        {
+            var lines = await RecordCommandsAsync(async svc =>
+            {
+                await svc.ToggleAdapterAsync("Lab LAN", false);
+                await svc.RenameAdapterAsync("Lab LAN", "Bob's LAN");
+                await svc.ResetStackAsync();
+            });
+
+            Assert.Equal(new[]
+            {
+                "powershell -Command Disable-NetAdapter -Name 'Lab LAN' -Confirm:$false",
+                "powershell -Command Rename-NetAdapter -Name 'Lab LAN' -NewName 'Bob''s LAN' -Confirm:$false",
+                "netsh int ip reset",
+                "netsh winsock reset",
+            }, lines);
+        }
+
+        [Fact]
         public async Task Service_PassesApostropheInAdapterNameToNetshUnchanged()
         {
             // Slip mended: the Wi-Fi netsh commands doubled the apostrophe as for PowerShell.
@@ -195,6 +214,22 @@ namespace NetWorks.Tests
 
             Assert.Equal(1, restored);
             Assert.Contains(await svc.LoadPresetsAsync(), p => p.Name == "Lab Switch" && p.Target == "10.1.1.1");
+        }
+
+        [Fact]
+        public async Task Presets_MobaXtermImportAddsThenRefreshesItsOwnEntries()
+        {
+            var svc = FreshPresetService();
+            await svc.SavePresetAsync(Custom("sw2"));
+            var ini = Path.Combine(TestEnvironment.Root, "MobaXterm.ini");
+            File.WriteAllText(ini, "[Bookmarks]\nSubRep=\nsw1=#109#0%127.0.0.1%2222%admin%\nsw2=#109#0%127.0.0.2%22%admin%\n");
+
+            Assert.Equal((1, 0, 1, 0), await svc.ImportMobaXtermSessionsAsync(ini));
+            Assert.Equal((0, 1, 1, 0), await svc.ImportMobaXtermSessionsAsync(ini));
+
+            var presets = await svc.LoadPresetsAsync();
+            Assert.Contains(presets, p => p.Name == "sw1" && p.Target == "127.0.0.1:2222" && p.PresetType == "MobaXterm Import");
+            Assert.Contains(presets, p => p.Name == "sw2" && p.Target == "10.1.1.1");
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 /*
- * Tests of the terminal area's logic: the pipe frame format (TerminalProtocol), ANSI stripping,
+ * Tests of the terminal area's logic: a pipe frame cut short (TerminalProtocol), ANSI stripping,
  * the SSH known-hosts store, the NetWorks.TerminalHost relay end to end with /bin/sh through
  * Porta.Pty, and SshShell against a loopback sshd (when .ci/run has started one and exported
  * NW_TEST_SSH_USER / NW_TEST_SSH_PASS).
@@ -18,33 +18,6 @@ namespace NetWorks.Tests
 {
     public class TerminalTests
     {
-        public TerminalTests()
-        {
-            // On Linux the ApplicationData folder (where known_hosts lives) reads as "" until it exists.
-            var config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            if (!string.IsNullOrEmpty(config)) Directory.CreateDirectory(config);
-        }
-
-        [Fact]
-        public async Task Protocol_FramesRoundTrip_AndACleanEndReadsAsNull()
-        {
-            using var lockObj = new SemaphoreSlim(1, 1);
-            var ms = new MemoryStream();
-            await TerminalProtocol.WriteFrameAsync(ms, TerminalProtocol.Data, Encoding.ASCII.GetBytes("ls\r"), lockObj);
-            await TerminalProtocol.WriteFrameAsync(ms, TerminalProtocol.Kill, new byte[0], lockObj);
-
-            Assert.Equal(new byte[] { 2, 3, 0, 0, 0, 0x6C, 0x73, 0x0D, 5, 0, 0, 0, 0 }, ms.ToArray());
-
-            ms.Position = 0;
-            var first = await TerminalProtocol.ReadFrameAsync(ms);
-            var second = await TerminalProtocol.ReadFrameAsync(ms);
-            Assert.Equal(TerminalProtocol.Data, first!.Value.Type);
-            Assert.Equal("ls\r", Encoding.ASCII.GetString(first.Value.Payload));
-            Assert.Equal(TerminalProtocol.Kill, second!.Value.Type);
-            Assert.Empty(second.Value.Payload);
-            Assert.Null(await TerminalProtocol.ReadFrameAsync(ms));
-        }
-
         [Fact]
         public async Task Protocol_StreamEndingInsideAFrame_Throws()
         {

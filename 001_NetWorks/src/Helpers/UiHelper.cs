@@ -4,6 +4,7 @@
  * fitted to the free space once and then remembered per hub in AppSettings.HubTerminalPaneHeights.
  */
 using System;
+using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
@@ -24,17 +25,24 @@ public static class UiHelper
     /// <summary>Sets the font size of every control and text block below root to its original size times ratio.</summary>
     public static void ScaleFontSizes(DependencyObject root, double ratio)
     {
-        if (root == null) return;
-        int count = VisualTreeHelper.GetChildrenCount(root);
+        // Every original size is read before any is set, so an inherited size is never scaled twice.
+        var elements = new List<DependencyObject>();
+        Collect(root, elements);
+        foreach (var element in elements)
+            BaseFontSizes.GetValue(element, e => e.GetValue(TextElement.FontSizeProperty));
+        foreach (var element in elements)
+            element.SetValue(TextElement.FontSizeProperty, (double)BaseFontSizes.GetValue(element, e => e.GetValue(TextElement.FontSizeProperty)) * ratio);
+    }
+
+    private static void Collect(DependencyObject parent, List<DependencyObject> elements)
+    {
+        if (parent == null) return;
+        int count = VisualTreeHelper.GetChildrenCount(parent);
         for (int i = 0; i < count; i++)
         {
-            var child = VisualTreeHelper.GetChild(root, i);
-            if (child is Control or TextBlock)
-            {
-                var baseSize = (double)BaseFontSizes.GetValue(child, c => c.GetValue(TextElement.FontSizeProperty));
-                child.SetValue(TextElement.FontSizeProperty, baseSize * ratio);
-            }
-            ScaleFontSizes(child, ratio);
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is Control or TextBlock) elements.Add(child);
+            Collect(child, elements);
         }
     }
 

@@ -1,6 +1,7 @@
 /*
  * A shell with no process behind it, for the ping and MTR console tabs. Append turns the text into
- * output, wrapped in a 24-bit SGR colour when a solid brush is given, so the session renders it
+ * whole lines of output (callers pass process lines without their newline, so a missing one is
+ * added), wrapped in a 24-bit SGR colour when a solid brush is given, so the session renders it
  * through AnsiParser like any other shell output. Input is ignored; the shell is active from
  * construction until it is stopped or disposed.
  */
@@ -24,6 +25,7 @@ namespace NetWorks.Services
         public void Append(string text, Brush? color = null)
         {
             if (!_active || string.IsNullOrEmpty(text)) return;
+            if (!text.EndsWith('\n')) text += "\n";
             OutputReceived?.Invoke(color is SolidColorBrush b ? Colorize(text, b.Color.R, b.Color.G, b.Color.B) : text);
         }
 

@@ -19,7 +19,12 @@ public class MainViewModel : INotifyPropertyChanged
     public MainViewModel()
     {
         Instance = this;
-        NavigateCommand = new RelayCommand(p => CurrentViewName = p as string ?? "IP");
+        // Raised even for the page already shown, so that going to Tools again returns to its tool grid.
+        NavigateCommand = new RelayCommand(p =>
+        {
+            _currentViewName = p as string ?? "IP";
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CurrentViewName)));
+        });
     }
 
     public ICommand NavigateCommand { get; }

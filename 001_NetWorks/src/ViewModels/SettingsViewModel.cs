@@ -59,6 +59,12 @@ public class SettingsViewModel : INotifyPropertyChanged
         }
     }
 
+    public bool CloseToTray
+    {
+        get => S.CloseToTray;
+        set { S.CloseToTray = value; SaveAndNotify(); }
+    }
+
     public bool EnableToasts
     {
         get => S.EnableToasts;
@@ -145,6 +151,27 @@ public class SettingsViewModel : INotifyPropertyChanged
         RefreshKnownScanDevices();
     }
 
+    // ── Tools ────────────────────────────────────────────────────────────────────
+
+    public string VncViewerPath
+    {
+        get => S.VncViewerPath;
+        set { S.VncViewerPath = string.IsNullOrWhiteSpace(value) ? null : value.Trim(); SaveAndNotify(); }
+    }
+
+    /// <summary>The Global Tools labels as one comma-separated line.</summary>
+    public string QuickUtilities
+    {
+        get => string.Join(", ", S.QuickUtilities ?? new List<string>());
+        set { S.QuickUtilities = (value ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList(); SaveAndNotify(); }
+    }
+
+    public int MaintenanceGuardMaxSafetyHours
+    {
+        get => S.MaintenanceGuardMaxSafetyHours;
+        set { S.MaintenanceGuardMaxSafetyHours = value; SaveAndNotify(); }
+    }
+
     // ── Servers ──────────────────────────────────────────────────────────────────
 
     public int DhcpLeaseSeconds
@@ -163,6 +190,12 @@ public class SettingsViewModel : INotifyPropertyChanged
     {
         get => S.FileServerFtpPort;
         set { S.FileServerFtpPort = value; SaveAndNotify(); }
+    }
+
+    public string FileServerDefaultFolder
+    {
+        get => S.FileServerDefaultFolder;
+        set { S.FileServerDefaultFolder = value; SaveAndNotify(); }
     }
 
     private void SaveAndNotify([CallerMemberName] string name = null)

@@ -6,7 +6,7 @@
  * title-bar double-click, the maximize button and the system maximize and restore commands all end
  * in ToggleMaximize, whose timestamp field keeps two requests within 250 ms from cancelling each
  * other out. Activation sets UnifiedTerminalControl.LastFocusedDtw to this window, and closing
- * clears it again.
+ * clears it again and ends the window's sessions.
  */
 using System;
 using System.ComponentModel;
@@ -180,6 +180,9 @@ namespace NetWorks.Views
             {
                 UnifiedTerminalControl.LastFocusedDtw = null;
             }
+
+            // The tabs end with the window; nothing else could reach their shells afterwards.
+            foreach (var session in InnerTerminal.Sessions) session.Dispose();
         }
     }
 }

@@ -28,6 +28,9 @@ public partial class HubsView : UserControl
         {
             RefreshHubsList();
         };
+        // The page stays loaded while hidden, so the list is also rebuilt each time it is shown
+        // (a hub saved in the designer then appears).
+        IsVisibleChanged += (s, e) => { if (IsVisible) RefreshHubsList(); };
     }
 
     /// <summary>

@@ -30,7 +30,7 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 
 namespace NetWorks.Views
 {
-    public partial class NetworkDiagnosticsView : System.Windows.Controls.UserControl
+    public partial class NetworkDiagnosticsView : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
     {
 		/// <summary>
 		/// Handle a global Enter press from MainWindow while this tab is active. If the

@@ -112,8 +112,8 @@ namespace NetWorks.Views
         }
 
         /// <summary>
-        /// Selection is marshalled to the UI thread. The resulting SelectionChanged only logs, so
-        /// selecting a preset here applies nothing.
+        /// Selection is marshalled to the UI thread. The resulting SelectionChanged only announces
+        /// the selection, so selecting a preset here applies nothing.
         /// </summary>
         public void SelectPreset(PresetItem preset)
         {

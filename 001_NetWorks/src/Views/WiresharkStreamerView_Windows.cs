@@ -95,17 +95,7 @@ namespace NetWorks.Views
             _flushTimer.Start();
 
             // Look for tshark when the view loads
-            this.Loaded += (s, e) =>
-            {
-                // Unloaded drops the timer, and the page host loads this view again on return.
-                if (_flushTimer == null)
-                {
-                    _flushTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(150) };
-                    _flushTimer.Tick += FlushLogQueue;
-                    _flushTimer.Start();
-                }
-                ScanAndInitialize();
-            };
+            this.Loaded += (s, e) => ScanAndInitialize();
             // Leaving the visual tree stops the timer and kills any running capture, so tshark
             // does not keep running after the view is gone.
             this.Unloaded += (s, e) =>
