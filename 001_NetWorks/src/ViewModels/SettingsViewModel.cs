@@ -77,6 +77,12 @@ public class SettingsViewModel : INotifyPropertyChanged
         set { S.WarnOnVpnBluetoothChange = value; SaveAndNotify(); }
     }
 
+    public bool NotifyOnAdapterLinkChange
+    {
+        get => S.NotifyOnAdapterLinkChange;
+        set { S.NotifyOnAdapterLinkChange = value; SaveAndNotify(); }
+    }
+
     // ── Appearance ───────────────────────────────────────────────────────────────
 
     /// <summary>Changing the theme is a Pro feature: without Pro the prompt shows and the theme stays.</summary>

@@ -3,7 +3,8 @@
  * the five address fields, Set IP (static or DHCP, with DNS and secondary addresses) after
  * AdapterChangeGuard, and the buttons for NIC Properties, secondary IPs, revert, Wi-Fi, enable or
  * disable, rename, DNS flush and stack reset. A background poll re-reads the adapters and refills
- * the fields only when IpEditorRefreshHelper allows it. A preset selected in PresetsView fills the
+ * the fields only when IpEditorRefreshHelper allows it, and feeds AdapterLinkTracker, whose
+ * confirmed link up/down events become toasts when NotifyOnAdapterLinkChange is on. A preset selected in PresetsView fills the
  * fields; a preset announced through PresetService.PresetApplied (Set IP, or the tray) is applied
  * to the active adapter. ActiveAdapter is shared with the other pages through static members.
  */
@@ -48,6 +49,7 @@ namespace NetWorks.Views
         private static readonly TimeSpan RefreshInterval = TimeSpan.FromSeconds(5);
 
         private readonly NetworkAdapterService _network = new NetworkAdapterService();
+        private readonly AdapterLinkTracker _linkTracker = new AdapterLinkTracker();
         private readonly DispatcherTimer _refreshTimer;
         private List<NetworkAdapterInfo> _adapters = new();
         private bool _isFilling;
@@ -206,6 +208,12 @@ namespace NetWorks.Views
             {
                 List<NetworkAdapterInfo> list;
                 try { list = await _network.GetAdaptersAsync(); } catch { return; }
+
+                foreach (var link in _linkTracker.Observe(list.Select(a => new AdapterLinkSample(a.Id, a.Name, a.Kind, a.Status == OperationalStatus.Up))))
+                {
+                    if (SettingsManager.Current.NotifyOnAdapterLinkChange)
+                        NotificationService.Instance.Show("Network Adapter", AdapterLinkTracker.Describe(link), link.Up ? NotificationType.Success : NotificationType.Warning);
+                }
 
                 var current = SelectedAdapter;
                 var match = IpEditorRefreshHelper.FindMatchingAdapter(list, current?.Id, current?.Name);
