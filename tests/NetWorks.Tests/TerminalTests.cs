@@ -115,7 +115,7 @@ namespace NetWorks.Tests
             Assert.True(ok, error);
             await shell.WriteAsync("echo ssh-ok-$((40+2))");
             await seen.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            await shell.StopAsync();
+            await shell.StopAsync().WaitAsync(TimeSpan.FromSeconds(30));
 
             Assert.NotNull(offered);
             Assert.Equal(KnownHostsManager.VerificationResult.Trusted, KnownHostsManager.VerifyHost("127.0.0.1", 22, offered));

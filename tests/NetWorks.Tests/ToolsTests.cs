@@ -231,7 +231,7 @@ namespace NetWorks.Tests
             using (server)
             {
                 Assert.Equal("FILESRV", await HostNameResolver.QueryNetBiosNodeStatusAsync("127.0.0.1", 3000));
-                await responder;
+                await responder.WaitAsync(System.TimeSpan.FromSeconds(5));
             }
         }
 
@@ -261,7 +261,7 @@ namespace NetWorks.Tests
             using (server)
             {
                 Assert.Equal("printer", await HostNameResolver.QueryMdnsPtrAsync("127.0.0.2", 3000));
-                await responder;
+                await responder.WaitAsync(System.TimeSpan.FromSeconds(5));
             }
         }
     }

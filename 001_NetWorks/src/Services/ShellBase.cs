@@ -3,8 +3,8 @@
  * server key against the known-hosts store and opens an xterm shell stream. A background loop then
  * decodes the output as UTF-8 and raises OutputReceived until the stream ends, then raises
  * ShellClosed. The write and resize methods act on that stream only while IsActive holds.
- * StopAsync cancels the loop, sends exit and closes the stream and then the client; Dispose
- * releases whatever is left.
+ * StopAsync cancels the loop, sends exit, disconnects the client, closes the stream and then
+ * disposes the client; Dispose releases whatever is left, the client first.
  */
 using System;
 using System.Text;
@@ -185,6 +185,10 @@ namespace NetWorks.Services
                     {
                         // Use "exit" to terminate both shell and client
                         _stream?.Write("exit\n");
+                        // Disconnect before closing the stream: ShellStream.Dispose holds its lock while it
+                        // closes the channel, and the server's close after "exit" takes the two locks in
+                        // the other order (SSH.NET), so closing the stream first can deadlock.
+                        _client?.Disconnect();
                         _stream?.Close();
                         _stream?.Dispose();
                     }
@@ -257,8 +261,8 @@ namespace NetWorks.Services
             {
                 _cts?.Cancel();
                 _cts?.Dispose();
-                _stream?.Dispose();
                 _client?.Dispose();
+                _stream?.Dispose();
             }
             _disposed = true;
         }
