@@ -5,7 +5,6 @@
  * listens on a loopback prefix only.
  */
 using System.Net;
-using System.Text;
 
 namespace NetWorks.Stubs;
 
@@ -14,29 +13,8 @@ public static class LicenseRecoveryServerStub
     public const string Reason = "verification_failed";
 
     /// <summary>Starts answering on <paramref name="prefix"/> (e.g. "http://127.0.0.1:5072/"); Stop() the listener to end.</summary>
-    public static HttpListener Start(string prefix)
-    {
-        var listener = new HttpListener();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); }
-                catch { break; }
-                bool known = ctx.Request.Url.AbsolutePath.StartsWith("/license/recover/");
-                byte[] body = Encoding.UTF8.GetBytes(known
-                    ? $"{{\"success\":false,\"reason\":\"{Reason}\"}}"
-                    : "{\"success\":false,\"reason\":\"not_found\"}");
-                ctx.Response.StatusCode = known ? 200 : 404;
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.ContentLength64 = body.Length;
-                await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
-            }
-        });
-        return listener;
-    }
+    public static HttpListener Start(string prefix) => HttpStub.Serve(prefix, request =>
+        request.Url.AbsolutePath.StartsWith("/license/recover/")
+            ? HttpStub.Json(200, $"{{\"success\":false,\"reason\":\"{Reason}\"}}")
+            : HttpStub.Json(404, "{\"success\":false,\"reason\":\"not_found\"}"));
 }

@@ -5,7 +5,6 @@
  * each with an "error" text, so no key ever passes. It listens on a loopback prefix only.
  */
 using System.Net;
-using System.Text;
 
 namespace NetWorks.Stubs;
 
@@ -14,34 +13,15 @@ public static class LicenseServerStub
     public const string Refusal = "This licence server is a stand-in: every licence key is refused.";
 
     /// <summary>Starts answering on <paramref name="prefix"/> (e.g. "http://127.0.0.1:5071/"); Stop() the listener to end.</summary>
-    public static HttpListener Start(string prefix)
+    public static HttpListener Start(string prefix) => HttpStub.Serve(prefix, request =>
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); }
-                catch { break; }
-                string path = ctx.Request.Url.AbsolutePath.TrimEnd('/');
-                string field = path.EndsWith("/activate") ? "activated"
-                             : path.EndsWith("/validate") ? "valid"
-                             : path.EndsWith("/deactivate") ? "deactivated"
-                             : null;
-                string json = field == null
-                    ? "{\"error\":\"Not found.\"}"
-                    : $"{{\"{field}\":false,\"error\":\"{Refusal}\",\"license_key\":null,\"instance\":null,\"meta\":null}}";
-                ctx.Response.StatusCode = field == null ? 404 : 400;
-                byte[] body = Encoding.UTF8.GetBytes(json);
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.ContentLength64 = body.Length;
-                await ctx.Response.OutputStream.WriteAsync(body);
-                ctx.Response.Close();
-            }
-        });
-        return listener;
-    }
+        string path = request.Url.AbsolutePath.TrimEnd('/');
+        string field = path.EndsWith("/activate") ? "activated"
+                     : path.EndsWith("/validate") ? "valid"
+                     : path.EndsWith("/deactivate") ? "deactivated"
+                     : null;
+        return field == null
+            ? HttpStub.Json(404, "{\"error\":\"Not found.\"}")
+            : HttpStub.Json(400, $"{{\"{field}\":false,\"error\":\"{Refusal}\",\"license_key\":null,\"instance\":null,\"meta\":null}}");
+    });
 }

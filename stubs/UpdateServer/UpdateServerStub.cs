@@ -11,34 +11,12 @@ namespace NetWorks.Stubs;
 public static class UpdateServerStub
 {
     /// <summary>Serves <paramref name="folder"/> on <paramref name="prefix"/> (e.g. "http://127.0.0.1:5074/"); Stop() the listener to end.</summary>
-    public static HttpListener Start(string prefix, string folder)
+    public static HttpListener Start(string prefix, string folder) => HttpStub.Serve(prefix, async request =>
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await listener.GetContextAsync(); }
-                catch { break; }
-                // Only the last path segment is used, so nothing outside the folder can be read.
-                string file = Path.Combine(folder, Path.GetFileName(ctx.Request.Url.AbsolutePath));
-                if (ctx.Request.HttpMethod == "GET" && File.Exists(file))
-                {
-                    byte[] body = await File.ReadAllBytesAsync(file);
-                    ctx.Response.StatusCode = 200;
-                    ctx.Response.ContentLength64 = body.Length;
-                    await ctx.Response.OutputStream.WriteAsync(body);
-                }
-                else
-                {
-                    ctx.Response.StatusCode = 404;
-                }
-                ctx.Response.Close();
-            }
-        });
-        return listener;
-    }
+        // Only the last path segment is used, so nothing outside the folder can be read.
+        string file = Path.Combine(folder, Path.GetFileName(request.Url.AbsolutePath));
+        return request.HttpMethod == "GET" && File.Exists(file)
+            ? (200, await File.ReadAllBytesAsync(file), null)
+            : (404, Array.Empty<byte>(), null);
+    });
 }
