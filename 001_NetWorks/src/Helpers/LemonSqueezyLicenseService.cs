@@ -308,7 +308,7 @@ public static class LemonSqueezyLicenseService
     /// Returns the nested license_key.status string, or null when any part is missing, null or not a
     /// string, so each caller picks its own default.
     /// </summary>
-    private static string? GetLicenseStatus(JsonElement root)
+    internal static string? GetLicenseStatus(JsonElement root)
     {
         if (root.TryGetProperty("license_key", out var keyEl) &&
             keyEl.ValueKind == JsonValueKind.Object &&
@@ -322,7 +322,7 @@ public static class LemonSqueezyLicenseService
     /// Prefers the server's "error" string so its wording reaches the user, and uses the caller's
     /// message when there is none.
     /// </summary>
-    private static string ExtractError(JsonElement root, string fallback)
+    internal static string ExtractError(JsonElement root, string fallback)
     {
         if (root.TryGetProperty("error", out var errEl) && errEl.ValueKind == JsonValueKind.String)
             return errEl.GetString() ?? fallback;

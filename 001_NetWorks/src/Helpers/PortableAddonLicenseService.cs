@@ -65,7 +65,7 @@ public static class PortableAddonLicenseService
             var root = doc.RootElement;
 
             if (!(root.TryGetProperty("activated", out var activated) && activated.ValueKind == JsonValueKind.True))
-                return new LicenseResult(false, ExtractError(root, "Activation failed — check the license key and try again."));
+                return new LicenseResult(false, LemonSqueezyLicenseService.ExtractError(root, "Activation failed — check the license key and try again."));
 
             if (!BelongsToThisProduct(root))
                 return new LicenseResult(false, "This license key doesn't belong to the NetWorks Portable USB add-on.");
@@ -77,7 +77,7 @@ public static class PortableAddonLicenseService
             s.PortableAddonLicenseKeyProtected = SettingsManager.Protect(licenseKey);
             s.PortableAddonInstanceId = idEl.GetString();
             s.PortableAddonLastValidatedUtc = DateTime.UtcNow;
-            s.PortableAddonLastKnownStatus = GetLicenseStatus(root) ?? "active";
+            s.PortableAddonLastKnownStatus = LemonSqueezyLicenseService.GetLicenseStatus(root) ?? "active";
             SettingsManager.Save();
             return new LicenseResult(true, null);
         }
@@ -117,7 +117,7 @@ public static class PortableAddonLicenseService
             var root = doc.RootElement;
 
             bool valid = root.TryGetProperty("valid", out var validEl) && validEl.ValueKind == JsonValueKind.True;
-            string status = GetLicenseStatus(root);
+            string status = LemonSqueezyLicenseService.GetLicenseStatus(root);
             if (valid && BelongsToThisProduct(root))
             {
                 s.PortableAddonLastValidatedUtc = DateTime.UtcNow;
@@ -128,7 +128,7 @@ public static class PortableAddonLicenseService
 
             s.PortableAddonLastKnownStatus = status ?? "invalid";
             SettingsManager.Save();
-            return new LicenseResult(false, ExtractError(root, "Add-on license is no longer valid."));
+            return new LicenseResult(false, LemonSqueezyLicenseService.ExtractError(root, "Add-on license is no longer valid."));
         }
         catch (Exception ex)
         {
@@ -155,7 +155,7 @@ public static class PortableAddonLicenseService
             using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             result = (doc.RootElement.TryGetProperty("deactivated", out var el) && el.ValueKind == JsonValueKind.True)
                 ? new LicenseResult(true, null)
-                : new LicenseResult(false, ExtractError(doc.RootElement, "Deactivation request was not confirmed by Lemon Squeezy."));
+                : new LicenseResult(false, LemonSqueezyLicenseService.ExtractError(doc.RootElement, "Deactivation request was not confirmed by Lemon Squeezy."));
         }
         catch (Exception ex)
         {
@@ -178,22 +178,5 @@ public static class PortableAddonLicenseService
         long productId = meta.TryGetProperty("product_id", out var pEl) && pEl.TryGetInt64(out long p) ? p : -1;
         long variantId = meta.TryGetProperty("variant_id", out var vEl) && vEl.TryGetInt64(out long v) ? v : -1;
         return storeId == ExpectedStoreId && productId == ExpectedProductId && variantId == ExpectedVariantId;
-    }
-
-    private static string? GetLicenseStatus(JsonElement root)
-    {
-        if (root.TryGetProperty("license_key", out var keyEl) &&
-            keyEl.ValueKind == JsonValueKind.Object &&
-            keyEl.TryGetProperty("status", out var statusEl) &&
-            statusEl.ValueKind == JsonValueKind.String)
-            return statusEl.GetString();
-        return null;
-    }
-
-    private static string ExtractError(JsonElement root, string fallback)
-    {
-        if (root.TryGetProperty("error", out var errEl) && errEl.ValueKind == JsonValueKind.String)
-            return errEl.GetString() ?? fallback;
-        return fallback;
     }
 }
