@@ -223,7 +223,8 @@ public partial class MainWindow : Window
         DiagnosticsView?.StopPingProcess();
     }
 
-    private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    // The bubbling KeyDown: a box that handled Enter itself stops it before it gets here.
+    private void Window_KeyDown(object sender, KeyEventArgs e)
     {
         if (e.Key == Key.Enter && _viewModel.CurrentViewName == "Tools" && DiagnosticsView != null && DiagnosticsView.HandleGlobalEnter())
             e.Handled = true;

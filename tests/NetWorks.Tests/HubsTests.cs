@@ -111,6 +111,18 @@ namespace NetWorks.Tests
         }
 
         [Fact]
+        public void PowerMaxArray_SavedIsReadBackOnLoad()
+        {
+            SettingsManager.Current.CustomPowerMaxProfiles.Add(new CustomPowerMaxProfile { Name = "lab-array", TargetIp = "127.0.0.5" });
+            SettingsManager.Save();
+            SettingsManager.Flush();
+            SettingsManager.Load();
+
+            var saved = Assert.Single(SettingsManager.Current.CustomPowerMaxProfiles, p => p.Name == "lab-array");
+            Assert.Equal("127.0.0.5", saved.TargetIp);
+        }
+
+        [Fact]
         public void SessionRegistry_AnotherHubCannotReleaseAClaim()
         {
             HubSessionRegistry.Claim("test-nic-0", "PowerStore Hub");

@@ -57,9 +57,13 @@ namespace NetWorks.Views
         private bool _refreshRunning;
         // What the fields held when last filled from the adapter or a preset; edits are judged against it.
         private (string Ip, string Subnet, string Gateway, string Dns1, string Dns2) _baseline = ("", "", "", "", "");
+        // What the adapter had when last read into the fields; the poll judges outside changes against it.
+        private (string Ip, string Subnet, string Gateway, string Dns1, string Dns2) _adapterValues = ("", "", "", "", "");
         private PresetItem? _selectedPreset;
         // Secondary addresses ("ip/mask") to add after the primary address on Set IP.
         private List<SecondaryIpItem> _secondaryIps = new();
+        // Set when the Secondary IPs window changed the rows since the fields were last filled.
+        private bool _secondaryIpsEdited;
 
         public IpEditorView()
         {
@@ -153,6 +157,7 @@ namespace NetWorks.Views
         {
             var dns = SplitDns(adapter.Dns);
             SetFields(adapter.IPv4, adapter.SubnetMask, adapter.Gateway, dns.Dns1, dns.Dns2, adapter.IsDhcpEnabled);
+            _adapterValues = _baseline;
         }
 
         private void SetFields(string ip, string subnet, string gateway, string dns1, string dns2, bool dhcp)
@@ -167,6 +172,7 @@ namespace NetWorks.Views
             RadioStatic.IsChecked = !dhcp;
             _isFilling = false;
             _baseline = (TxtIp.Text, TxtSubnet.Text, TxtGateway.Text, TxtDns1.Text, TxtDns2.Text);
+            _secondaryIpsEdited = false;
             UpdateFieldState();
         }
 
@@ -237,7 +243,7 @@ namespace NetWorks.Views
                 var dns = SplitDns(match.Dns);
                 bool liveChanged = IpEditorRefreshHelper.HasUserEditedInputs(
                     match.IPv4, match.SubnetMask, match.Gateway, dns.Dns1, dns.Dns2,
-                    _baseline.Ip, _baseline.Subnet, _baseline.Gateway, _baseline.Dns1, _baseline.Dns2);
+                    _adapterValues.Ip, _adapterValues.Subnet, _adapterValues.Gateway, _adapterValues.Dns1, _adapterValues.Dns2);
                 if (!liveChanged) return;
 
                 if (IpEditorRefreshHelper.ShouldOverwriteFields(HasUserEditedFields(), _selectedPreset != null))
@@ -452,7 +458,7 @@ namespace NetWorks.Views
 
             // A preset shown unchanged is announced as applied; OnPresetApplied does the work, and
             // the other pages hear of it too.
-            if (_selectedPreset != null && !HasUserEditedFields() && RadioStatic.IsChecked == true)
+            if (_selectedPreset != null && !HasUserEditedFields() && !_secondaryIpsEdited && RadioStatic.IsChecked == true)
             {
                 ActiveAdapter = adapter;
                 PresetService.NotifyPresetApplied(_selectedPreset);
@@ -536,6 +542,7 @@ namespace NetWorks.Views
             if (win.ShowDialog() == true)
             {
                 _secondaryIps = win.SecondaryIps;
+                _secondaryIpsEdited = true;
                 SetStatus($"{_secondaryIps.Count} secondary address(es) will be added when you press Set IP.", false);
             }
         }
