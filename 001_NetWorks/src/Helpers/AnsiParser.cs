@@ -86,7 +86,17 @@ public static class AnsiParser
                                         // HandleExtendedColors returns the index of the last field
                                         // it consumed, so the loop's j++ moves on past the colour
                                         // arguments.
-                                        j = HandleExtendedColors(codes, j, ref currentForeground);
+                                        if (code == 38)
+                                        {
+                                            j = HandleExtendedColors(codes, j, ref currentForeground);
+                                        }
+                                        else
+                                        {
+                                            // Background colours are not rendered; their arguments
+                                            // are consumed without changing the foreground.
+                                            Brush unusedBackground = currentForeground;
+                                            j = HandleExtendedColors(codes, j, ref unusedBackground);
+                                        }
                                     }
                                     else
                                     {
