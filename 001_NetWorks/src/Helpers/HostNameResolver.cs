@@ -309,6 +309,7 @@ namespace NetWorks.Helpers
                 {
                     if (offset + 1 >= buf.Length) break;
                     int ptr = ((len & 0x3F) << 8) | buf[offset + 1];
+                    if (ptr >= start) break;
                     var sub = ParseDnsLabels(buf, ptr, buf.Length);
                     if (sb.Length > 0) sb.Append('.');
                     sb.Append(sub);
