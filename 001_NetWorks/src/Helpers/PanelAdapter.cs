@@ -121,9 +121,13 @@ public static class NetworkManager
                     if (dns != null)
                         info.DNS = dns.ToString();
 
-                    var ipv4Props = ipProps.GetIPv4Properties();
-                    if (ipv4Props != null)
-                        info.IsDhcpEnabled = ipv4Props.IsDhcpEnabled;
+                    try
+                    {
+                        var ipv4Props = ipProps.GetIPv4Properties();
+                        if (ipv4Props != null)
+                            info.IsDhcpEnabled = ipv4Props.IsDhcpEnabled;
+                    }
+                    catch (NetworkInformationException) { }
 
                     list.Add(info);
                 }
@@ -286,7 +290,7 @@ public static class NetworkManager
             UseShellExecute = false,
             Verb = "runas" // Request Elevation
         };
-        var proc = Process.Start(p);
+        using var proc = Process.Start(p);
         // Blocks until netsh exits, so commands issued one after another also run one after
         // another.
         proc?.WaitForExit();
