@@ -23,9 +23,9 @@ public class ScaleConverter : IValueConverter
                 string[]? split = parameter.ToString()?.Split(',');
                 if (split != null)
                 {
-                    if (split.Length > 0 && double.TryParse(split[0], out double m))
+                    if (split.Length > 0 && double.TryParse(split[0], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double m))
                         multiplier = m;
-                    if (split.Length > 1 && double.TryParse(split[1], out double o))
+                    if (split.Length > 1 && double.TryParse(split[1], System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, System.Globalization.CultureInfo.InvariantCulture, out double o))
                         offset = o;
                 }
             }
