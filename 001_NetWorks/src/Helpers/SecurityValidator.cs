@@ -133,7 +133,8 @@ public static class SecurityValidator
     /// </summary>
     public static bool IsValidTarget(string target)
     {
-        return IsValidIpAddress(target) || IsValidHostname(target);
+        return IsValidIpAddress(target)
+            || (IsValidHostname(target) && !Regex.IsMatch(target, @"^[0-9]+(\.[0-9]+){3}$"));
     }
 
     /// <summary>
