@@ -68,4 +68,22 @@ public class ShellTests
         Assert.Equal(17.5, SettingsManager.Current.AppFontSize);
         Assert.False(SettingsManager.LastLoadFailed);
     }
+
+    [Fact]
+    public async Task SettingsLoad_WithNoReadableBackup_LeavesTheDamagedFileForTheUser()
+    {
+        SettingsManager.Flush();
+        var file = Path.Combine(SettingsManager.AppDataPath, "settings.json");
+        File.Delete(file + SettingsManager.LastGoodSuffix);
+        File.Delete(file + SettingsManager.DayBeforeSuffix);
+        File.WriteAllText(file, "{ this is not json");
+
+        SettingsManager.Load();
+        // Longer than the 400 ms debounce of a queued save.
+        await Task.Delay(1500);
+
+        Assert.True(SettingsManager.LastLoadFailed);
+        Assert.Equal("{ this is not json", File.ReadAllText(file));
+        File.Delete(file);
+    }
 }

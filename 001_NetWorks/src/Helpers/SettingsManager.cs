@@ -450,7 +450,7 @@ namespace NetWorks.Helpers
                 // fail to load. A damaged file falls into the Advanced branch used for existing
                 // installs.
                 var uiModeResolved = ResolveUiMode(Current, isNewInstall && !LastLoadFailed);
-                if (uiModeResolved)
+                if (uiModeResolved && !LastLoadFailed)
                 {
                     // Saving goes through the debounced Save, so the resolved mode reaches disk
                     // about 400 ms later.
@@ -540,8 +540,11 @@ namespace NetWorks.Helpers
             Current.DeviceIdProtected = Protect(legacy);
             Current.DeviceId = null;
             // This runs on every load and every GetDeviceId call, but it reaches this save only
-            // when the id was missing or could not be decrypted.
-            Save();
+            // when the id was missing or could not be decrypted, and not after a failed load.
+            if (!LastLoadFailed)
+            {
+                Save();
+            }
         }
 
         /// <summary>
