@@ -256,7 +256,7 @@ public sealed class AdapterSnapshotService
     {
         // Returns a new list, so later inserts do not show up in it. It is empty when the adapter
         // has no history.
-        lock (_lock) return Find(Load(), adapterId, adapterName)?.Recent.ToList() ?? [];
+        lock (_lock) return Find(Load(forReading: true), adapterId, adapterName)?.Recent.ToList() ?? [];
     }
 
     public AdapterSnapshot? Latest(string? adapterId, string adapterName)
@@ -265,7 +265,7 @@ public sealed class AdapterSnapshotService
     public AdapterSnapshot? FirstSeen(string? adapterId, string adapterName)
     {
         // The earliest state recorded for the adapter, or null when it has none.
-        lock (_lock) return Find(Load(), adapterId, adapterName)?.FirstSeen;
+        lock (_lock) return Find(Load(forReading: true), adapterId, adapterName)?.FirstSeen;
     }
 
     /// <summary>
@@ -459,10 +459,12 @@ public sealed class AdapterSnapshotService
 
     /// <summary>
     /// Callers hold _lock. The file is read at most once per instance, so changes made to the file
-    /// from outside are not seen afterwards. A missing or unreadable file gives an empty store,
-    /// which the next Save writes over the file.
+    /// from outside are not seen afterwards. A missing file or one that does not parse gives an
+    /// empty store, which the next Save writes over the file. A file that cannot be read throws
+    /// for a capture and gives an empty store <paramref name="forReading"/>; either way nothing is
+    /// cached, so the next call reads it again.
     /// </summary>
-    private AdapterSnapshotStore Load()
+    private AdapterSnapshotStore Load(bool forReading = false)
     {
         if (_store is not null) return _store;
         try
@@ -470,7 +472,8 @@ public sealed class AdapterSnapshotService
             if (File.Exists(_file))
                 _store = JsonSerializer.Deserialize<AdapterSnapshotStore>(File.ReadAllText(_file), JsonOptions);
         }
-        catch { _store = null; }
+        catch (JsonException) { _store = null; }
+        catch when (forReading) { return new AdapterSnapshotStore(); }
         return _store ??= new AdapterSnapshotStore();
     }
 
