@@ -254,6 +254,9 @@ namespace NetWorks.Services
                     0,
                     ref sa);
 
+                // Both pipes have copied the descriptor, so the LocalAlloc'd block can be released.
+                Marshal.FreeHGlobal(sa.lpSecurityDescriptor);
+
                 if (stdoutHandle.IsInvalid || stderrHandle.IsInvalid)
                 {
                     throw new Win32Exception(Marshal.GetLastWin32Error(), "Couldn't create the named pipes.");
