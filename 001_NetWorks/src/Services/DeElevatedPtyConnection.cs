@@ -307,6 +307,8 @@ public sealed class DeElevatedPtyConnection : IPtyConnection
         _cts.Cancel();
         try { _pipe.Dispose(); } catch { }
         try { _writeLock.Dispose(); } catch { }
+        try { _helperProcess.Dispose(); } catch { }
+        try { _cts.Dispose(); } catch { }
     }
 
     /// <summary>
