@@ -281,8 +281,8 @@ namespace NetWorks.Services.FileServer
                                 _sink.Warn($"FTP connection from banned IP {remoteIp} rejected (failed login ban active until {failures.LockedUntil}).");
                                 ReportRefusal(remoteIp, "(connect)", TransferDirection.Read,
                                     "too many failed logins: this address is blocked for 5 minutes");
-                                await SendRawAsync(clientSocket, "421 Temporarily banned due to excessive failed logins. Try again later.\r\n", ct);
-                                clientSocket.Close();
+                                try { await SendRawAsync(clientSocket, "421 Temporarily banned due to excessive failed logins. Try again later.\r\n", ct); }
+                                finally { clientSocket.Close(); }
                                 continue;
                             }
                             else
@@ -303,15 +303,15 @@ namespace NetWorks.Services.FileServer
                     {
                         _sink.Warn($"FTP connection from {remoteIp} rejected by client gate: Not allowed.");
                         ReportRefusal(remoteIp, "(connect)", TransferDirection.Read, "this client address is not allowed");
-                        await SendRawAsync(clientSocket, "421 Not allowed.\r\n", ct);
-                        clientSocket.Close();
+                        try { await SendRawAsync(clientSocket, "421 Not allowed.\r\n", ct); }
+                        finally { clientSocket.Close(); }
                         continue;
                     }
                     else if (gateDecision == GateDecision.Pending)
                     {
                         _sink.Info($"FTP connection from {remoteIp} pending approval.");
-                        await SendRawAsync(clientSocket, "421 Waiting for approval, try again.\r\n", ct);
-                        clientSocket.Close();
+                        try { await SendRawAsync(clientSocket, "421 Waiting for approval, try again.\r\n", ct); }
+                        finally { clientSocket.Close(); }
                         continue;
                     }
 
@@ -348,8 +348,8 @@ namespace NetWorks.Services.FileServer
                     if (!_activeSessions.TryGetValue(remoteIp, out var registered) || registered != newSession)
                     {
                         sessionCts.Dispose();
-                        await SendRawAsync(clientSocket, "421 Maximum concurrent sessions reached. Please try again later.\r\n", ct);
-                        clientSocket.Close();
+                        try { await SendRawAsync(clientSocket, "421 Maximum concurrent sessions reached. Please try again later.\r\n", ct); }
+                        finally { clientSocket.Close(); }
                         continue;
                     }
 
