@@ -316,6 +316,7 @@ public sealed class TftpServer : IDisposable
         {
             SendErrorFromTempSocket(clientEp, 2, "Access violation: " + error);
             record.Result = "Refused";
+            record.Completed = true;
             record.Reason = error;
             _sink.Transfer(record);
             return;
@@ -326,6 +327,7 @@ public sealed class TftpServer : IDisposable
         {
             SendErrorFromTempSocket(clientEp, 1, "File not found: " + request.Filename);
             record.Result = "NotFound";
+            record.Completed = true;
             _sink.Transfer(record);
             return;
         }
@@ -442,6 +444,7 @@ public sealed class TftpServer : IDisposable
                 byte[] readBuf = new byte[blksize];
                 ushort currentBlock = 1;
                 long totalBytesSent = 0;
+                bool lastBlockSent = false;
 
                 while (!ct.IsCancellationRequested && IsRunning)
                 {
@@ -520,8 +523,18 @@ public sealed class TftpServer : IDisposable
                     // blksize.
                     if (bytesRead < blksize)
                     {
+                        lastBlockSent = true;
                         break;
                     }
+                }
+
+                if (!lastBlockSent)
+                {
+                    record.Result = "Cancelled";
+                    record.Completed = true;
+                    record.Elapsed = DateTime.UtcNow - startTime;
+                    _sink.Transfer(record);
+                    return;
                 }
 
                 record.Completed = true;
@@ -565,6 +578,7 @@ public sealed class TftpServer : IDisposable
             SendErrorFromTempSocket(clientEp, 2, "Access violation: incoming uploads are disabled.");
             record.Result = "Refused";
             record.Reason = "uploads are turned off";
+            record.Completed = true;
             _sink.Transfer(record);
             return;
         }
@@ -575,6 +589,7 @@ public sealed class TftpServer : IDisposable
         {
             SendErrorFromTempSocket(clientEp, 2, "Access violation: " + error);
             record.Result = "Refused";
+            record.Completed = true;
             record.Reason = error;
             _sink.Transfer(record);
             return;
@@ -593,6 +608,7 @@ public sealed class TftpServer : IDisposable
             {
                 SendErrorFromTempSocket(clientEp, 3, "Disk full: free disk space below safety threshold.");
                 record.Result = "DiskLow";
+                record.Completed = true;
                 _sink.Transfer(record);
                 return;
             }
@@ -604,6 +620,7 @@ public sealed class TftpServer : IDisposable
         {
             SendErrorFromTempSocket(clientEp, 3, "File size exceeds configured maximum upload size.");
             record.Result = "TooLarge";
+            record.Completed = true;
             _sink.Transfer(record);
             return;
         }
@@ -614,6 +631,7 @@ public sealed class TftpServer : IDisposable
         {
             // Same registration as a read session, so Stop can close this socket.
             _activeWorkerSockets.TryAdd(worker, 0);
+            bool createdFile = false;
             worker.Bind(new IPEndPoint(_options.BindIp, 0)); // random port
             
             int blksize = 512;
@@ -652,6 +670,7 @@ public sealed class TftpServer : IDisposable
             // CreateNew throws if the target file already exists, and the catch turns that into an
             // Error record.
             using var fs = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            createdFile = true;
             // Holds the packet to resend on timeout: first the ACK 0 or OACK, then the ACK of the
             // last block written.
             byte[] lastAckPacket = lastAckOrOackBytes;
@@ -762,6 +781,12 @@ public sealed class TftpServer : IDisposable
                     _sink.Transfer(record);
                 }
             }
+            record.Result = "Cancelled";
+            record.Completed = true;
+            record.Elapsed = DateTime.UtcNow - startTime;
+            _sink.Transfer(record);
+            fs.Close();
+            File.Delete(targetPath);
             }
             catch (Exception ex)
             {
@@ -773,7 +798,7 @@ public sealed class TftpServer : IDisposable
                 // clean partial file
                 try
                 {
-                    File.Delete(targetPath);
+                    if (createdFile) File.Delete(targetPath);
                 }
                 catch { }
             }
