@@ -167,12 +167,18 @@ namespace NetWorks.Services
                 _isActive = true;
 
                 // Exit clears the flag but leaves _pty set, so StopAsync or Dispose is still
-                // needed to release the connection.
-                pty.ProcessExited += (_, _) =>
+                // needed to release the connection. A shell that exited before the handler was
+                // attached is caught by the check below; the guard raises ShellClosed only once.
+                var exitHandled = 0;
+                void OnExited()
                 {
+                    if (Interlocked.Exchange(ref exitHandled, 1) != 0) return;
                     _isActive = false;
                     ShellClosed?.Invoke();
-                };
+                }
+                pty.ProcessExited += (_, _) => OnExited();
+                if (pty.WaitForExit(0))
+                    OnExited();
 
                 _readCts = new CancellationTokenSource();
                 // Fire-and-forget: the loop ends on cancellation, at end of stream, or when the
