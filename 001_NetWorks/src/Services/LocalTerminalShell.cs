@@ -73,6 +73,7 @@ namespace NetWorks.Services
                 }
 
                 // EnableRaisingEvents is needed for Exited to fire and raise ShellClosed.
+                _cmdProcess?.Dispose();
                 _cmdProcess = new Process
                 {
                     StartInfo = psi,
@@ -113,6 +114,8 @@ namespace NetWorks.Services
                 {
                     // The failure is also written into the output so that the view shows it.
                     OutputReceived?.Invoke($"[ERROR] Failed to start shell: {ex.Message}\n");
+                    _cmdProcess.Dispose();
+                    _cmdProcess = null;
                     return Task.FromResult((false, ex.Message));
                 }
             }
@@ -133,6 +136,7 @@ namespace NetWorks.Services
                 catch { }
                 // Clearing the field makes IsActive false, so the next WriteAsync starts a new
                 // shell.
+                _cmdProcess?.Dispose();
                 _cmdProcess = null;
             }
             return Task.CompletedTask;
@@ -199,7 +203,7 @@ namespace NetWorks.Services
                             _cmdProcess.Kill(entireProcessTree: true);
                     }
                     catch { }
-                    // Unlike StopAsync, this also releases the Process object.
+                    // This also releases the Process object.
                     _cmdProcess?.Dispose();
                     _cmdProcess = null;
                 }
