@@ -401,6 +401,8 @@ public class MicroDhcpTests
         Assert.StartsWith("Enter at least one DNS", err);
 
         Assert.False(ArmOptionsParser.TryBuild("10.99", false, null, false, null, null, null, false, out _, out err));
+        // A zero-padded octet would be read as octal (010 as 8), so it is refused.
+        Assert.False(ArmOptionsParser.TryBuild("10.99.0.010", false, null, false, null, null, null, false, out _, out err));
         Assert.True(ArmOptionsParser.TryBuild("", true, "10.99.0.2", true, null, "9.9.9.9", null, false, out var o, out _));
         Assert.Equal(IPAddress.Parse("10.99.0.2"), o.Gateway);
         Assert.Single(o.DnsServers);

@@ -289,6 +289,9 @@ public static class ArmOptionsParser
         // Reject IPv6, names, and short forms (IPAddress.TryParse is lenient:
         // it accepts "1.2.3").
         if (t.Split('.').Length != 4) return false;
+        // A leading zero would be read as octal, so such octets are not accepted.
+        foreach (var part in t.Split('.'))
+            if (part.Length > 1 && part[0] == '0') return false;
         if (!IPAddress.TryParse(t, out var parsed)) return false;
         // Kept as a last check that only IPv4 results are returned.
         if (parsed.AddressFamily != AddressFamily.InterNetwork) return false;
