@@ -289,6 +289,12 @@ namespace NetWorks.Services.MicroDhcp
 
                 lock (_gate)
                 {
+                    if (_armCts == null || _armCts.Token != armCt)
+                    {
+                        // Stopped while checking; the stop has already cleaned up the rest.
+                        session.Transport.Dispose();
+                        return ArmResult.Fail("Cancelled.");
+                    }
                     _session = session;
                     AdapterName = adapterName;
                     ServerIp = ip;
@@ -455,7 +461,7 @@ namespace NetWorks.Services.MicroDhcp
                 // Re-requesting the same address is not a different device, and is not
                 // counted twice.
                 first = State != MicroDhcpState.Serving;
-                if (first)
+                if (first && !_served.Any(d => d.Mac == mac))
                 {
                     var info = Client;
                     _served.Add(new ServedDevice
