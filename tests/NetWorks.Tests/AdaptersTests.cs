@@ -265,6 +265,26 @@ namespace NetWorks.Tests
             Assert.Equal(1, await svc.DeleteAllCustomPresetsAsync());
         }
 
+        [Fact]
+        public async Task Presets_NamelessEntryOrUnreadableFile_NeverCostsTheUsersPresets()
+        {
+            var svc = FreshPresetService();
+            await svc.SavePresetAsync(Custom("Lab Switch"));
+            var file = svc.GetPresetsFilePath();
+
+            // An entry whose name is null is dropped; the others load and survive the next save.
+            File.WriteAllText(file, File.ReadAllText(file).TrimEnd().TrimEnd(']') + ",{\"Name\":null,\"Target\":\"10.9.9.9\"}]");
+            await svc.SavePresetAsync(Custom("sw2"));
+            var names = (await svc.LoadPresetsAsync()).Select(p => p.Name).ToList();
+            Assert.Contains("Lab Switch", names);
+            Assert.Contains("sw2", names);
+
+            // A file that does not parse is left as it is, not rewritten with the defaults.
+            File.WriteAllText(file, "[ not json");
+            await Assert.ThrowsAsync<InvalidOperationException>(() => svc.SavePresetAsync(Custom("sw3")));
+            Assert.Equal("[ not json", File.ReadAllText(file));
+        }
+
         // ── Snapshots and revert ────────────────────────────────────────────────────────────
 
         private static AdapterSnapshot Snap(string ip, bool dhcp = false) => new()

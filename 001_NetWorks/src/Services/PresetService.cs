@@ -29,6 +29,10 @@ namespace NetWorks.Services
         /// write here uses it except export and restore, which take their own paths.
         /// </summary>
         private readonly string _filePath;
+        /// <summary>
+        /// True when the latest load could not read the presets file, so it must not be overwritten.
+        /// </summary>
+        private bool _lastLoadFailed;
 /// <summary>
 /// Static, so the undecryptable-password scan in LoadPresetsAsync runs once per process however
 /// many instances are created.
@@ -136,6 +140,7 @@ static bool _passwordScanDone = false;
         /// </summary>
         public async Task<List<PresetItem>> LoadPresetsAsync()
         {
+            _lastLoadFailed = false;
             // On first run the defaults are written to disk so later loads take the normal path.
             // Migration and the password scan are skipped on this path.
             if (!File.Exists(_filePath))
@@ -173,6 +178,7 @@ static bool _passwordScanDone = false;
 
                 // Sanitizing runs before the merge, so entries whose names get cleaned are matched
                 // by their cleaned names.
+                presets.RemoveAll(p => p == null || string.IsNullOrEmpty(p.Name));
                 foreach (var p in presets)
                 {
                     SanitizeAndUpgrade(p);
@@ -295,6 +301,7 @@ static bool _passwordScanDone = false;
             {
                 // Any read, parse or merge failure lands here. The defaults are shown, but the
                 // file on disk is left as it was.
+                _lastLoadFailed = true;
                 return AddSeparators(GetDefaultPresets());
             }
         }
@@ -859,6 +866,7 @@ static bool _passwordScanDone = false;
             catch (Exception)
             {
                 // Ignore PuTTY import errors silently
+                importedCount = 0;
             }
 
             return importedCount;
@@ -1022,6 +1030,8 @@ static bool _passwordScanDone = false;
         /// </summary>
         private async Task SaveAllAsync(List<PresetItem> presets)
         {
+            if (_lastLoadFailed)
+                throw new InvalidOperationException("The presets file could not be read and was left unchanged.");
             var dataOnly = presets.Where(p => !p.IsSeparator).ToList();
             using var stream = File.Create(_filePath);
             await JsonSerializer.SerializeAsync(stream, dataOnly, _options);
@@ -1030,8 +1040,8 @@ static bool _passwordScanDone = false;
         /// <summary>
         /// Synchronous registry import that works on the raw file rather than the merged list: no
         /// migration, sanitizing or default merge is applied, and a missing file starts from the
-        /// defaults. It returns the number added; any exception is swallowed and the count reached
-        /// so far is returned.
+        /// defaults. It returns the number added; any exception is swallowed and 0 is
+        /// returned.
         /// </summary>
         public int ImportPuttySessions()
         {
@@ -1132,7 +1142,7 @@ static bool _passwordScanDone = false;
                     File.WriteAllText(_filePath, json);
                 }
             }
-            catch (Exception) { }
+            catch (Exception) { importedCount = 0; }
 
             return importedCount;
         }
