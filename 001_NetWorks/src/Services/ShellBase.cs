@@ -166,6 +166,16 @@ namespace NetWorks.Services
             }
             catch (Exception ex)
             {
+                lock (_lock)
+                {
+                    try
+                    {
+                        _client?.Disconnect();
+                        _client?.Dispose();
+                    }
+                    catch { }
+                    _client = null;
+                }
                 OutputReceived?.Invoke($"[Error] SSH Connection failed: {ex.Message}\n");
                 return (false, ex.Message);
             }
@@ -209,25 +219,33 @@ namespace NetWorks.Services
             });
         }
 
-        public async Task WriteAsync(string text)
+        public Task WriteAsync(string text)
         {
-            if (IsActive && _stream != null)
+            lock (_lock)
             {
-                // "ls" is sent as "ls\n", so each call submits one command line.
-                _stream.Write(text + "\n");
-                await _stream.FlushAsync();
+                if (IsActive && _stream != null)
+                {
+                    // "ls" is sent as "ls\n", so each call submits one command line.
+                    _stream.Write(text + "\n");
+                    _stream.Flush();
+                }
             }
+            return Task.CompletedTask;
         }
 
-        public async Task WriteRawAsync(string sequence)
+        public Task WriteRawAsync(string sequence)
         {
-            if (IsActive && _stream != null)
+            lock (_lock)
             {
-                // No newline is added, so escape sequences and control characters reach the shell
-                // exactly as given.
-                _stream.Write(sequence);
-                await _stream.FlushAsync();
+                if (IsActive && _stream != null)
+                {
+                    // No newline is added, so escape sequences and control characters reach the shell
+                    // exactly as given.
+                    _stream.Write(sequence);
+                    _stream.Flush();
+                }
             }
+            return Task.CompletedTask;
         }
 
         /// <summary>
