@@ -86,7 +86,7 @@ internal static class TerminalProtocol
 
         if (length > 0)
         {
-            await ReadExactAsync(stream, payload, 0, length, ct).ConfigureAwait(false);
+            if (await ReadExactAsync(stream, payload, 0, length, ct).ConfigureAwait(false) == 0) throw new IOException("Pipe closed mid-message.");
         }
 
         return (type, payload);
