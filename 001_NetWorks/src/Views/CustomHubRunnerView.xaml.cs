@@ -224,7 +224,7 @@ public partial class CustomHubRunnerView : UserControl
         if (_isLoadingHub) return;
         if (_hub == null) return;
         var hasCredblock = _hub.Blocks.OfType<CredentialBlock>().Any();
-        if (hasCredblock && ComboTargets.SelectedItem != null)
+        if (hasCredblock && ComboTargets.SelectedItem != null && _hub.Blocks.OfType<TerminalBlock>().FirstOrDefault()?.ShellType == "SSH")
         {
             StartSshSessionFromBlock();
         }
@@ -319,7 +319,6 @@ public partial class CustomHubRunnerView : UserControl
         var user = _effectiveUsername.Trim();
         var pass = _effectivePassword;
         LogService.RegisterSensitiveValue(pass);
-        cmd = cmd.Replace("$target", target).Replace("$user", user).Replace("$password", pass);
         if (_hub != null)
         {
             foreach (var variable in _hub.Blocks.OfType<VariableInputBlock>())
@@ -331,6 +330,7 @@ public partial class CustomHubRunnerView : UserControl
                 }
             }
         }
+        cmd = cmd.Replace("$target", target).Replace("$user", user).Replace("$password", pass);
         if (actionBlock.ExecutionType == "Local")
         {
             if (_terminalControl == null)
@@ -408,7 +408,7 @@ public partial class CustomHubRunnerView : UserControl
                 return;
             }
             var existingSession = _terminalControl?.Sessions.FirstOrDefault();
-            if (existingSession != null && existingSession.Title.Contains(target))
+            if (existingSession != null && existingSession.Title == $"SSH: {target}")
             {
                 existingSession.InjectInput(cmd + "\r");
             }
