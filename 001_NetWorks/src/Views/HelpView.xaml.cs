@@ -306,7 +306,11 @@ namespace NetWorks.Views
             }
             finally
             {
+                string statusText = TxtOemStatusMsg.Text;
+                Brush statusBrush = TxtOemStatusMsg.Foreground;
                 RefreshOemActionAvailability();
+                TxtOemStatusMsg.Text = statusText;
+                TxtOemStatusMsg.Foreground = statusBrush;
             }
         }
 
@@ -333,13 +337,13 @@ namespace NetWorks.Views
                 bool success = await OemEntitlementManager.ConfirmCodeAsync(vendor, email, code);
                 if (success)
                 {
-                    SetOemStatus($"{VendorDisplayName(vendor)} credentials verified. You can now view them in the relevant service hub.", false);
                     PanelOemCodeEntry.Visibility = Visibility.Collapsed;
                     // On success the code is cleared and the panel hidden. RefreshOemBadges then
                     // recolors the badges and reruns availability, which disables further sends
                     // for that vendor.
                     TxtOemCode.Clear();
                     RefreshOemBadges();
+                    SetOemStatus($"{VendorDisplayName(vendor)} credentials verified. You can now view them in the relevant service hub.", false);
                 }
                 else
                 {
@@ -386,9 +390,9 @@ namespace NetWorks.Views
                 bool success = await OemEntitlementManager.ManualUnlockAsync(vendor, key);
                 if (success)
                 {
-                    SetOemStatus($"{VendorDisplayName(vendor)} credentials unlocked with manual key.", false);
                     TxtOemManualKey.Clear();
                     RefreshOemBadges();
+                    SetOemStatus($"{VendorDisplayName(vendor)} credentials unlocked with manual key.", false);
                 }
                 else
                 {
@@ -404,7 +408,11 @@ namespace NetWorks.Views
             {
                 // As with sending, availability is recomputed rather than the button being
                 // re-enabled, so a successful unlock leaves the button disabled.
+                string statusText = TxtOemStatusMsg.Text;
+                Brush statusBrush = TxtOemStatusMsg.Foreground;
                 RefreshOemActionAvailability();
+                TxtOemStatusMsg.Text = statusText;
+                TxtOemStatusMsg.Foreground = statusBrush;
             }
         }
 
