@@ -61,8 +61,8 @@ namespace NetWorks.Views
             {
                 IconOemLock.Kind       = MahApps.Metro.IconPacks.PackIconMaterialKind.LockOpenVariantOutline;
                 TxtOemStatus.Text      = "OEM Credentials Verified";
-                // The locked branch below changes only the icon, text and foreground, so the
-                // border brushes set here remain after a later lock.
+                // The locked branch below clears these border brushes, so a later lock returns to
+                // the plain border from the XAML.
                 BorderOemStatus.Background = new SolidColorBrush(Color.FromArgb(0x20, 0x4C, 0xAF, 0x50));
                 BorderOemStatus.BorderBrush= new SolidColorBrush(Color.FromArgb(0x60, 0x4C, 0xAF, 0x50));
                 TxtOemStatus.Foreground    = new SolidColorBrush(Color.FromRgb(0x4C, 0xAF, 0x50));
@@ -74,6 +74,8 @@ namespace NetWorks.Views
             {
                 IconOemLock.Kind       = MahApps.Metro.IconPacks.PackIconMaterialKind.Lock;
                 TxtOemStatus.Text      = "OEM Credentials Locked";
+                BorderOemStatus.ClearValue(Border.BackgroundProperty);
+                BorderOemStatus.ClearValue(Border.BorderBrushProperty);
                 TxtOemStatus.Foreground= new SolidColorBrush(Color.FromRgb(0xFF, 0x98, 0x00));
             }
         }
