@@ -80,7 +80,7 @@ public partial class HubAdapterSelectorWindow : Window
         catch (Exception ex)
         {
             _ = LogService.Instance.WriteLogAsync($"HubAdapterSelectorWindow.LoadAdapters failed: {ex}", LogLevel.ERROR, false, null);
-            Helpers.ThemedDialog.Show($"Failed to load network adapters: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Information);
+            Helpers.ThemedDialog.Show($"Failed to load network adapters: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
