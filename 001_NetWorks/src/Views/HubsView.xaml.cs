@@ -74,6 +74,7 @@ public partial class HubsView : UserControl
                             else if (cidr == "16") subnetMask = "255.255.0.0";
                             else if (cidr == "8") subnetMask = "255.0.0.0";
                             else if (cidr.Contains(".")) subnetMask = cidr;
+                            else if (int.TryParse(cidr, out var prefix)) subnetMask = Helpers.NetworkManager.CidrToSubnetMask(prefix);
                         }
                         if (parts.Length > 2)
                         {
