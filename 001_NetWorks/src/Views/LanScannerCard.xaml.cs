@@ -374,7 +374,7 @@ namespace NetWorks.Views
         // Subscribe to adapter changes while this card is on screen, drop it the moment it leaves.
         private void LanScannerCard_Loaded(object sender, RoutedEventArgs e)
         {
-            FillDefaultSubnet();
+            if (string.IsNullOrWhiteSpace(TxtSubnet.Text) || TxtSubnet.Text.Trim() == _autoFilledSubnet) FillDefaultSubnet();
             // Loaded can fire more than once for the same card. Removing the handler before adding
             // it keeps exactly one subscription to the static event.
             IpEditorView.ActiveAdapterChanged -= OnActiveAdapterChanged;
@@ -683,7 +683,7 @@ namespace NetWorks.Views
                         finally { quietSemaphore.Dispose(); }
                     }, token);
                 }
-                else SafeReportProgress(60, "Step 2 of 4: Double checking quiet devices (ping)... Done");
+                else SafeReportProgress(55, "Step 2 of 4: Double checking quiet devices (ping)... Done");
                 // Covers a cancel raised inside the quiet-ping Task.Run, and keeps an empty quiet
                 // list from moving on after Stop.
                 token.ThrowIfCancellationRequested();
@@ -835,9 +835,9 @@ namespace NetWorks.Views
 
                 LogService.Instance.WriteLogAsync($"[Scanner] Discovery phase took {discoveryTimeMs} ms ({finalIps.Count} hosts found)", LogLevel.INFO);
 
-                // Returning here skips names and vendors. The finally block below still restores
+                // Throwing here skips names and vendors. The finally block below still restores
                 // the buttons and progress bar.
-                if (token.IsCancellationRequested) return;
+                token.ThrowIfCancellationRequested();
 
                 // Phase 2: Names, one pass only, every row on screen, lookups 32 at a time.
                 var swNames = Stopwatch.StartNew();
