@@ -175,7 +175,7 @@ public partial class NetworkDiagnosticsView : UserControl
         }
         finally
         {
-            StopMtr();
+            if (_mtrCts != null && _mtrCts.Token == token) StopMtr();
         }
     }
 
@@ -291,7 +291,7 @@ public partial class NetworkDiagnosticsView : UserControl
         }
         catch (Exception ex)
         {
-            ThemedDialog.Show("Failed to export diagnostics report: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Information);
+            ThemedDialog.Show("Failed to export diagnostics report: " + ex.Message, "Export Error", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
