@@ -89,6 +89,7 @@ public partial class NetworkDiagnosticsView : UserControl
             btn.IsEnabled = false;
         }
 
+        bool pingFailed = false;
         try
         {
             LogService.Instance.WriteLogAsync("Initating connection check to " + target + "...", LogLevel.DEBUG, false, null);
@@ -155,6 +156,7 @@ public partial class NetworkDiagnosticsView : UserControl
         }
         catch (Exception ex)
         {
+            pingFailed = true;
             LogService.Instance.WriteLogAsync($"BtnPing_Click failed: {ex}", LogLevel.ERROR, false, null);
             MainWindow.Instance?.SetStatus("Ping failed: " + ex.Message);
             return;
@@ -166,9 +168,9 @@ public partial class NetworkDiagnosticsView : UserControl
                 clickedButton.IsEnabled = true;
             }
 
-            // finally also runs after the catch returns, so in one-shot mode the terminal hint
-            // replaces the failure status.
-            if (ContinuousCheck.IsChecked != true)
+            // finally also runs after the catch returns, so the terminal hint is shown only in
+            // one-shot mode when no failure was reported.
+            if (!pingFailed && ContinuousCheck.IsChecked != true)
             {
                 MainWindow.Instance?.SetStatus("Ping results for " + target + " are in the Terminal tab.");
             }
