@@ -46,6 +46,8 @@ public partial class NetworkDiagnosticsView : UserControl
     public static string CurrentBrowser { get; set; } = "";
     public static string CurrentNotes { get; set; } = "";
 
+    private int _statusVersion;
+
     private async void TestPort_Click(object sender, RoutedEventArgs e)
     {
         string host = TargetIpBox.Text.Trim();
@@ -120,9 +122,10 @@ public partial class NetworkDiagnosticsView : UserControl
             BtnTestPort.IsEnabled = true;
             // The delay runs on a pool thread, so hiding the status text must go back through the
             // Dispatcher to reach the UI thread.
+            int version = _statusVersion;
             _ = Task.Run(async () => {
                 await Task.Delay(10000);
-                Dispatcher.Invoke(() => GlobalStatusText.Visibility = Visibility.Collapsed);
+                Dispatcher.Invoke(() => { if (version == _statusVersion) GlobalStatusText.Visibility = Visibility.Collapsed; });
             });
         }
     }
@@ -131,6 +134,7 @@ public partial class NetworkDiagnosticsView : UserControl
     {
         // The text is always shown upper-case, e.g. "Testing Port..." appears as "TESTING
         // PORT...".
+        _statusVersion++;
         GlobalStatusText.Text = text.ToUpperInvariant();
         GlobalStatusText.Visibility = Visibility.Visible;
         
