@@ -297,9 +297,6 @@ namespace NetWorks.Views
 		{
 			var session = GetOrCreateSession(ip);
 
-			// Loss is stored as 0 so it draws at the baseline, while the label still reads LOSS.
-			double visualVal = latency == -1 ? 0 : latency;
-
 			// The shared scale only grows. A sample of 150 against a maximum of 100 sets it to
 			// 180, which leaves 20% headroom above the new peak.
 			if (latency > 0 && latency > _globalMaxLatency)
@@ -307,7 +304,9 @@ namespace NetWorks.Views
 				_globalMaxLatency = latency * 1.2;
 			}
 
-			session.Values.Add(visualVal);
+			// Loss is stored as -1, which RedrawGraph draws at the baseline with a loss bar, while
+			// the label reads LOSS.
+			session.Values.Add(latency);
 			// The buffer is rolling: once it holds more than MaxGraphPoints values, the oldest is
 			// dropped.
 			if (session.Values.Count > MaxGraphPoints)

@@ -201,7 +201,7 @@ public partial class NetworkDiagnosticsView : UserControl
 
                 for (int i = 0; i < session.Values.Count; i++)
                 {
-                    double val = session.Values[i];
+                    double val = Math.Max(0, session.Values[i]);
                     // Samples beyond the 80th are placed past the right edge, because x keeps
                     // growing with i.
                     double x = i * xInc;
@@ -234,12 +234,12 @@ public partial class NetworkDiagnosticsView : UserControl
                 session.RowCanvas.Children.Add(area);
                 session.RowCanvas.Children.Add(line);
 
-                // Draw strong red incident bars for zero values
+                // Draw strong red incident bars for timeout values
                 for (int i = 0; i < session.Values.Count; i++)
                 {
-                    // A full-height bar is drawn only for samples exactly equal to 0; the theme's
+                    // A full-height bar is drawn only for samples exactly equal to -1; the theme's
                     // BrushTextCritical resource is used when found, otherwise red.
-                    if (session.Values[i] == 0)
+                    if (session.Values[i] == -1)
                     {
                         var lossLine = new Line 
                         { 
@@ -283,7 +283,7 @@ public partial class NetworkDiagnosticsView : UserControl
             
             // Construct URL
             string url = $"{protocol}{target}";
-            if (!string.IsNullOrEmpty(port) && port != "80" && port != "443")
+            if (!string.IsNullOrEmpty(port) && port != (useHttps ? "443" : "80"))
             {
                 url += $":{port}";
             }
@@ -509,8 +509,8 @@ public partial class NetworkDiagnosticsView : UserControl
                         NetWorks.Services.LogService.RegisterSensitiveValue(pass);
 
                         // URL Encode to be safe
-                        user = user.Replace("/", "%2f").Replace("\\", "%5c").Replace("#", "%23").Replace("?", "%3f").Replace(":", "%3a");
-                        string encodedPass = pass.Replace("/", "%2f").Replace("\\", "%5c").Replace("#", "%23").Replace("?", "%3f").Replace(":", "%3a");
+                        user = Uri.EscapeDataString(user);
+                        string encodedPass = Uri.EscapeDataString(pass);
                         
                         // The encoded form is registered too when it differs, so either spelling
                         // is scrubbed from logs.
