@@ -116,7 +116,8 @@ namespace NetWorks.Views
             // Outside the try, so the graph is hooked up and drawn even when loading fails.
             if (GraphBorder != null)
             {
-                GraphBorder.SizeChanged += (s, ev) => RedrawGraph();
+                GraphBorder.SizeChanged -= GraphBorder_SizeChanged;
+                GraphBorder.SizeChanged += GraphBorder_SizeChanged;
             }
 
             RedrawGraph();
