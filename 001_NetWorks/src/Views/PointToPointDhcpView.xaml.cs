@@ -925,7 +925,7 @@ namespace NetWorks.Views
             // nothing selected, so a saved or last-used profile's address survives an adapter
             // change.
             string? currentProfile = ComboProfiles.SelectedItem as string;
-            if (string.IsNullOrEmpty(currentProfile) || string.Equals(currentProfile, "Automatic (default)", StringComparison.OrdinalIgnoreCase))
+            if (!_refreshingAdapters && (string.IsNullOrEmpty(currentProfile) || string.Equals(currentProfile, "Automatic (default)", StringComparison.OrdinalIgnoreCase)))
             {
                 PrefillPcAddressFromAdapter();
             }
