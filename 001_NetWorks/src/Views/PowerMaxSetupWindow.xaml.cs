@@ -273,8 +273,7 @@ namespace NetWorks.Views
             catch (Exception ex)
             {
                 // Only exceptions that escape the query reach this handler. QueryTorritixPasskeys
-                // swallows its own, so a failed certutil run returns an empty list and shows Not
-                // Found.
+                // rethrows its own, so a failed certutil run shows Error rather than Not Found.
                 SetPasskeyBadge("Error", "AlertCircleOutline", "BrushTextWarning");
                 TxtPasskeyDetails.Text = $"Failed to query passkeys: {ex.Message}";
             }
@@ -396,10 +395,11 @@ namespace NetWorks.Views
             }
             catch (Exception)
             {
-                // Fail gracefully
+                // Let the caller report the failure
+                throw;
             }
-            // Any exception while starting certutil or reading its output is swallowed. The list
-            // may therefore be empty or hold only the entries added before the failure.
+            // Any exception while starting certutil or reading its output propagates to the
+            // caller, so a returned list always reflects a completed run.
             return results;
         }
     }
