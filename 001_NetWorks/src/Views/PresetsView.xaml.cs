@@ -125,7 +125,7 @@ namespace NetWorks.Views
         /// <summary>
         /// Loads presets from the service, then on the UI thread empties the collection, adds the
         /// presets one by one and clears the selection. Any exception, from the load or from the UI
-        /// update, is swallowed; if the load throws, the previous list stays as it was.
+        /// update, is logged and passed on to the caller; if the load throws, the previous list stays as it was.
         /// </summary>
         private async Task LoadData()
         {
@@ -138,7 +138,10 @@ namespace NetWorks.Views
                     // Ensure nothing is selected by default
                     MainPresetSelector.SelectedItem = null;
                 });
-            } catch(Exception) {}
+            } catch(Exception ex) {
+                await _log.WriteLogAsync($"Error loading presets: {ex.Message}", LogLevel.ERROR);
+                throw;
+            }
         }
 
         /// <summary>
