@@ -20,6 +20,8 @@ namespace NetWorks.Views
 {
     public partial class ReportIssueWindow : Window
     {
+        private bool _launchFailed;
+
         public ReportIssueWindow()
         {
             InitializeComponent();
@@ -94,7 +96,7 @@ namespace NetWorks.Views
 
         /// <summary>
         /// The overlay and the disabled button stay in place for the whole run and are restored
-        /// only in the catch, because a successful run closes the window.
+        /// only in the catch or after a failed mail launch, because a successful run closes the window.
         /// </summary>
         private async void BtnSubmit_Click(object sender, RoutedEventArgs e)
         {
@@ -183,6 +185,7 @@ namespace NetWorks.Views
                 // including -1, goes to Outlook.
                 bool isMailto = CmbDispatchMethod.SelectedIndex == 1;
 
+                _launchFailed = false;
                 if (isMailto)
                 {
                     await LaunchMailtoAsync(subject, body);
@@ -190,6 +193,13 @@ namespace NetWorks.Views
                 else
                 {
                     await LaunchOutlookDirectAsync(subject, body, zipPath);
+                }
+
+                if (_launchFailed)
+                {
+                    Overlay.Visibility = Visibility.Collapsed;
+                    BtnSubmit.IsEnabled = true;
+                    return;
                 }
 
                 // The message is chosen by two flags, the dispatch route and whether logs were
@@ -214,8 +224,8 @@ namespace NetWorks.Views
             catch (Exception ex)
             {
                 // Errors from bundling or from starting Explorer land here. Both launchers catch
-                // their own errors, so a failed mail launch still reaches the advisory and Close
-                // above.
+                // and show their own errors; a failed mail launch returns above and keeps the
+                // window open.
                 ThemedDialog.Show($"Failed to create report: {ex.Message}", "Error",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 Overlay.Visibility = Visibility.Collapsed;
@@ -241,6 +251,7 @@ namespace NetWorks.Views
             }
             catch (Exception ex)
             {
+                _launchFailed = true;
                 ThemedDialog.Show($"Could not launch default email app: {ex.Message}\n\nDiagnostics ZIP has been saved to your My Documents\\NetWorks folder.",
                     "Email Error", MessageBoxButton.OK, MessageBoxImage.Information);
             }
@@ -279,6 +290,7 @@ namespace NetWorks.Views
             }
             catch (Exception ex)
             {
+                _launchFailed = true;
                 ThemedDialog.Show($"Could not launch Outlook: {ex.Message}\n\nDiagnostics ZIP has been saved to your My Documents\\NetWorks folder.",
                     "Outlook Error", MessageBoxButton.OK, MessageBoxImage.Information);
             }
