@@ -43,6 +43,7 @@ public partial class RevertSnapshotWindow : Window
     /// The snapshot BtnRevert_Click applies; every Select call overwrites it, including with null.
     /// </summary>
     private AdapterSnapshot? _selected;
+    private bool _applying;
 
     public bool Reverted { get; private set; }
     public string RestoredText { get; private set; } = "";
@@ -182,7 +183,7 @@ public partial class RevertSnapshotWindow : Window
             ? "Already the same as the saved settings:"
             : "Will be restored to:";
 
-        BtnRevert.IsEnabled = !preview.NothingToChange;
+        BtnRevert.IsEnabled = !preview.NothingToChange && !_applying;
     }
 
     // One line per setting, label in the secondary brush, value emphasised (if
@@ -222,18 +223,20 @@ public partial class RevertSnapshotWindow : Window
         // Disabled while applying so a second click cannot start another apply; it is re-enabled
         // only after a failure, because success returns early.
         BtnRevert.IsEnabled = false;
+        _applying = true;
+        var target = _selected;
         TxtResult.Visibility = Visibility.Visible;
         TxtResult.Foreground = (Brush)FindResource("BrushTextPrimary");
         TxtResult.Text = "Reverting...";
 
         try
         {
-            var result = await _service.ApplyAsync(new NetworkAdapterService(), _selected);
+            var result = await _service.ApplyAsync(new NetworkAdapterService(), target);
 
             if (result.Success)
             {
                 Reverted = true;
-                RestoredText = _selected.Describe();
+                RestoredText = target.Describe();
                 // Setting DialogResult closes the modal window.
                 DialogResult = true;
                 return;
@@ -250,7 +253,8 @@ public partial class RevertSnapshotWindow : Window
             TxtResult.Text = "The revert failed: " + ex.Message;
         }
 
-        BtnRevert.IsEnabled = true;
+        _applying = false;
+        Select(_selected);
     }
 
     /// <summary>
