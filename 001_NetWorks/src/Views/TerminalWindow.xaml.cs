@@ -50,7 +50,8 @@ namespace NetWorks.Views
                 // The system uses the low four bits of a command word, so they are masked off
                 // before comparing.
                 int command = wParam.ToInt32() & 0xFFF0;
-                if (command == 0xF030 /* SC_MAXIMIZE */ || command == 0xF120 /* SC_RESTORE */)
+                if ((command == 0xF030 /* SC_MAXIMIZE */ || command == 0xF120 /* SC_RESTORE */)
+                    && this.WindowState != WindowState.Minimized)
                 {
                     // The system command is swallowed and replaced by a deferred ToggleMaximize,
                     // so it obeys the same debounce as clicks.
