@@ -134,7 +134,9 @@ public partial class ToastWindow : Window
         // 1550.
         Left = workArea.Right - Width - 10;
         // Initial position just below the visible screen for slide-up animation
-        double targetTop = workArea.Bottom - ActualHeight - 10;
+        // No layout pass has run yet, so measure now to obtain the height.
+        Measure(new Size(Width, double.PositiveInfinity));
+        double targetTop = workArea.Bottom - DesiredSize.Height - 10;
         double startTop = workArea.Bottom;
         Top = startTop;
 
