@@ -452,10 +452,16 @@ namespace NetWorks.Views
                 }
                 catch (Exception ex)
                 {
-                    // A failed migration is only logged. The flow still goes on to create or
-                    // update the copy in the new folder, and any steps finished before the failure
+                    // A failed migration is logged and shown. While the old settings are still on
+                    // the root and not yet moved, the flow stops before creating the copy in the
+                    // new folder, which would strand them. Any steps finished before the failure
                     // stay done.
                     LogService.Instance.WriteLogAsync($"Failed to migrate old portable copy: {ex}", LogLevel.WARNING);
+                    ThemedDialog.Show(
+                        $"NetWorks was found directly on {driveRoot} but could not be migrated to {portableRoot}: {ex.Message}",
+                        "Portable Copy Migration Failed", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    if (System.IO.File.Exists(legacySettingsPath) && !System.IO.Directory.Exists(System.IO.Path.Combine(portableRoot, "Data")))
+                        return;
                 }
             }
 
