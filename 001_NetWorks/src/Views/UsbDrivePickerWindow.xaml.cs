@@ -45,27 +45,34 @@ namespace NetWorks.Views
 
                 foreach (var drive in readyDrives)
                 {
-                    // This flag decides both the "fixed disk" tag and whether the item can be
-                    // selected.
-                    bool isEligible = Services.PortableUsbService.IsEligiblePortableTarget(drive);
-                    string volLabel = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "Local Disk" : drive.VolumeLabel;
-                    string freeSpace = FormatBytes(drive.AvailableFreeSpace);
-                    string totalSpace = FormatBytes(drive.TotalSize);
-                    string format = drive.DriveFormat;
+                    try
+                    {
+                        // This flag decides both the "fixed disk" tag and whether the item can be
+                        // selected.
+                        bool isEligible = Services.PortableUsbService.IsEligiblePortableTarget(drive);
+                        string volLabel = string.IsNullOrWhiteSpace(drive.VolumeLabel) ? "Local Disk" : drive.VolumeLabel;
+                        string freeSpace = FormatBytes(drive.AvailableFreeSpace);
+                        string totalSpace = FormatBytes(drive.TotalSize);
+                        string format = drive.DriveFormat;
                     
-                    string detailsText = $"{freeSpace} free of {totalSpace}  •  {format}";
-                    if (!isEligible)
-                    {
-                        detailsText += "  •  fixed disk";
-                    }
+                        string detailsText = $"{freeSpace} free of {totalSpace}  •  {format}";
+                        if (!isEligible)
+                        {
+                            detailsText += "  •  fixed disk";
+                        }
 
-                    list.Add(new DriveInfoModel
+                        list.Add(new DriveInfoModel
+                        {
+                            DisplayName = $"{volLabel} ({drive.Name.TrimEnd('\\')})",
+                            Details = detailsText,
+                            Drive = drive,
+                            IsRemovable = isEligible
+                        });
+                    }
+                    catch (Exception ex)
                     {
-                        DisplayName = $"{volLabel} ({drive.Name.TrimEnd('\\')})",
-                        Details = detailsText,
-                        Drive = drive,
-                        IsRemovable = isEligible
-                    });
+                        LogService.Instance.WriteLogAsync($"Failed to read drive {drive.Name}: {ex}", LogLevel.WARNING);
+                    }
                 }
 
                 // An exception before this point leaves the previous list in place, while one
