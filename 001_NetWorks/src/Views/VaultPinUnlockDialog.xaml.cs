@@ -7,6 +7,8 @@
  */
 using System;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
@@ -58,6 +60,47 @@ namespace NetWorks.Views
 
         [DllImport("ole32.dll")]
         static extern void CoTaskMemFree(IntPtr ptr);
+
+        [DllImport("credui.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern bool CredUnPackAuthenticationBuffer(uint dwFlags, IntPtr pAuthBuffer, uint cbAuthBuffer,
+            StringBuilder pszUserName, ref int pcchMaxUserName, StringBuilder pszDomainName, ref int pcchMaxDomainName,
+            StringBuilder pszPassword, ref int pcchMaxPassword);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern bool LogonUser(string lpszUsername, string? lpszDomain, string lpszPassword,
+            int dwLogonType, int dwLogonProvider, out IntPtr phToken);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool CloseHandle(IntPtr hObject);
+
+        /// <summary>
+        /// Unpacks the prompt's credentials, logs them on, and accepts them only if they belong to
+        /// the account running this process.
+        /// </summary>
+        private static bool ValidateWindowsCredentials(IntPtr buffer, uint size)
+        {
+            var user = new StringBuilder(513);
+            var domain = new StringBuilder(338);
+            var pass = new StringBuilder(257);
+            int userLen = user.Capacity, domainLen = domain.Capacity, passLen = pass.Capacity;
+            // 0x1 = CRED_PACK_PROTECTED_CREDENTIALS
+            if (!CredUnPackAuthenticationBuffer(0x1, buffer, size, user, ref userLen, domain, ref domainLen, pass, ref passLen)) return false;
+            var name = user.ToString();
+            var dom = domain.ToString();
+            int slash = name.IndexOf('\\');
+            if (dom.Length == 0 && slash >= 0) { dom = name.Substring(0, slash); name = name.Substring(slash + 1); }
+            // 2 = LOGON32_LOGON_INTERACTIVE, 0 = LOGON32_PROVIDER_DEFAULT
+            bool ok = LogonUser(name, dom.Length == 0 ? null : dom, pass.ToString(), 2, 0, out var token);
+            pass.Clear();
+            if (!ok) return false;
+            try
+            {
+                using var id = new WindowsIdentity(token);
+                using var current = WindowsIdentity.GetCurrent();
+                return id.User != null && id.User == current.User;
+            }
+            finally { CloseHandle(token); }
+        }
 
         public VaultPinUnlockDialog()
         {
@@ -178,12 +221,13 @@ namespace NetWorks.Views
 
             if (result == ERROR_CANCELLED) return; // User cancelled Windows auth
             
-            // The returned credentials are never read, because only the prompt's success matters,
-            // so the buffer is freed straight away.
+            // The returned credentials are checked against the current Windows account, then the
+            // buffer is freed.
+            bool verified = result == 0 && ValidateWindowsCredentials(outBuffer, outBufferSize);
             if (outBuffer != IntPtr.Zero) CoTaskMemFree(outBuffer);
 
-            // Any other non-zero result ends here without changing anything.
-            if (result == 0)
+            // Any other non-zero result or unverified credentials end here without changing anything.
+            if (verified)
             {
                 // A null credential list is counted as 0 in the warning.
                 var count = SettingsManager.Current.HubCredentials?.Count ?? 0;
