@@ -254,7 +254,7 @@ namespace NetWorks.Views
             // put back into their unselected state.
             if (ListNetworks.SelectedItem is not WifiNetworkChoice)
             {
-                BtnConnect.IsEnabled = false;
+                BtnConnect.IsEnabled = PanelHidden.Visibility == Visibility.Visible;
                 PanelPassword.Visibility = Visibility.Collapsed;
             }
         }
