@@ -95,7 +95,12 @@ namespace NetWorks.Views
             _flushTimer.Start();
 
             // Look for tshark when the view loads
-            this.Loaded += (s, e) => ScanAndInitialize();
+            this.Loaded += (s, e) =>
+            {
+                // Unloaded stops the timer, so a view shown again restarts it.
+                _flushTimer.Start();
+                ScanAndInitialize();
+            };
             // Leaving the visual tree stops the timer and kills any running capture, so tshark
             // does not keep running after the view is gone.
             this.Unloaded += (s, e) =>
@@ -103,7 +108,6 @@ namespace NetWorks.Views
                 if (_flushTimer != null)
                 {
                     _flushTimer.Stop();
-                    _flushTimer = null;
                 }
                 StopCapture();
             };
