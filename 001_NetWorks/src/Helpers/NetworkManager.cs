@@ -263,15 +263,15 @@ public static class NetworkManager
             num |= (uint)b[2] << 8;
             num |= b[3];
 
-            int num2 = 0;
+            int prefixLength = 0;
             while (num != 0)
             {
                 if ((num & 0x80000000u) == 0)
                     break;
                 num <<= 1;
-                num2++;
+                prefixLength++;
             }
-            return num2;
+            return prefixLength;
         }
         catch { return 24; }
     }

@@ -44,8 +44,8 @@ public static class PortOwnerLookup
                     int localPortNetwork = Marshal.ReadInt32(row, 4);
                     // The port is in network byte order in the low 16 bits, so the two bytes are
                     // swapped: port 67 reads as 0x4300 and becomes 0x0043.
-                    int port2 = ((localPortNetwork & 0xFF) << 8) | ((localPortNetwork >> 8) & 0xFF);
-                    if (port2 != port) continue;
+                    int localPort = ((localPortNetwork & 0xFF) << 8) | ((localPortNetwork >> 8) & 0xFF);
+                    if (localPort != port) continue;
                     int pid = Marshal.ReadInt32(row, 8);
                     pids.Add(DescribeProcess(pid));
                 }
