@@ -3,7 +3,7 @@
  * ipconfig / powershell jobs of NetworkAdapterService run against the recording stand-ins in
  * stubs/WindowsCommands, presets saved, imported, backed up and restored in the test data folder
  * with the free limit, the snapshot history and revert preview, NicPreview, the IP editor's refresh
- * rule, SecurityValidator's refusals and the mended slips.
+ * rule and SecurityValidator's refusals.
  */
 using System.IO;
 using System.Linq;
@@ -174,7 +174,7 @@ namespace NetWorks.Tests
         [Fact]
         public async Task Service_PassesApostropheInAdapterNameToNetshUnchanged()
         {
-            // Slip mended: the Wi-Fi netsh commands doubled the apostrophe as for PowerShell.
+            // netsh takes the apostrophe as typed; doubling it is PowerShell's quoting, not netsh's.
             var lines = await RecordCommandsAsync(svc => svc.DeleteWifiProfileAsync("Bob's Wi-Fi", "LabNet"));
 
             Assert.Equal("netsh wlan delete profile name=LabNet interface=Bob's Wi-Fi", lines.Single());
@@ -255,8 +255,8 @@ namespace NetWorks.Tests
             var svc = FreshPresetService();
             Assert.Contains(await svc.LoadPresetsAsync(), p => p.IsSeparator);
 
-            // Slips mended: the header rows counted as deleted custom presets, and kept the list from
-            // ever being empty.
+            // The header rows neither count as custom presets to delete nor keep the list from ever
+            // being empty.
             Assert.True(await svc.IsDatabaseEmptyAsync());
             Assert.Equal(0, await svc.DeleteAllCustomPresetsAsync());
 
