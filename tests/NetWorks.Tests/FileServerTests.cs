@@ -247,6 +247,7 @@ public sealed class FileServerTests : IDisposable
             return line;
         }
         public string Cmd(string c) { _w.WriteLine(c); return Reply(); }
+        public void Send(string raw) => _w.Write(raw);
 
         /// <summary>Opens a data connection through PASV or EPSV.</summary>
         public TcpClient Data(bool extended)
@@ -317,13 +318,17 @@ public sealed class FileServerTests : IDisposable
     }
 
     [Fact]
-    public async Task Ftp_wrong_password_is_refused()
+    public async Task Ftp_wrong_password_and_endless_line_are_refused()
     {
         var svc = await ArmAsync(tftp: false, ftp: true);
         using var ftp = new Ftp(svc.FtpPortInUse);
         ftp.Cmd("USER nwtech");
         Assert.StartsWith("530", ftp.Cmd("PASS wrong-" + svc.FtpPassword));
         Assert.StartsWith("530", ftp.Cmd("PWD"));
+
+        // A line that passes 8192 characters with no line break ends the session.
+        ftp.Send(new string('A', 8193));
+        Assert.Null(ftp.Reply());
     }
 
     // ---- Service rules ----

@@ -449,7 +449,7 @@ namespace NetWorks.Services.FileServer
                     {
                         try
                         {
-                            line = await reader.ReadLineAsync(linkedCts.Token);
+                            line = await ReadControlLineAsync(reader, linkedCts.Token);
                         }
                         catch (OperationCanceledException) when (timeoutCts.IsCancellationRequested)
                         {
@@ -460,7 +460,7 @@ namespace NetWorks.Services.FileServer
                         }
                     }
 
-                    // ReadLineAsync returns null when the client closes the control connection.
+                    // ReadControlLineAsync returns null when the client closes the control connection.
                     if (line == null) break; // connection closed
                     line = line.Trim();
                     if (string.IsNullOrEmpty(line)) continue;
@@ -1380,7 +1380,7 @@ namespace NetWorks.Services.FileServer
                         // The line is read through the session's own reader, so it is used up here
                         // and the session loop never sees it. ABOR gets 426 followed by 226, QUIT
                         // gets 221, and any other command aborts the pending transfer with 426.
-                        var peekLine = await controlReader.ReadLineAsync(linked.Token);
+                        var peekLine = await ReadControlLineAsync(controlReader, linked.Token);
                         var peekCmd = peekLine?.Trim().ToUpperInvariant() ?? "";
                         if (peekCmd.StartsWith("ABOR"))
                         {
@@ -1518,6 +1518,25 @@ namespace NetWorks.Services.FileServer
             var aBytes = Encoding.UTF8.GetBytes(a);
             var bBytes = Encoding.UTF8.GetBytes(b);
             return CryptographicOperations.FixedTimeEquals(aBytes, bBytes);
+        }
+
+        /// <summary>
+        /// Reads one command line up to its line feed, without the CR before it, or the last
+        /// characters before end of stream; null at end of stream. A line longer than 8192
+        /// characters throws IOException, which ends the session, so a client sending no line
+        /// break cannot make the server hold an ever-growing line.
+        /// </summary>
+        private static async Task<string?> ReadControlLineAsync(StreamReader reader, CancellationToken ct)
+        {
+            var line = new StringBuilder();
+            var next = new char[1];
+            while (await reader.ReadAsync(next.AsMemory(), ct) == 1)
+            {
+                if (next[0] == '\n') return line.ToString().TrimEnd('\r');
+                if (line.Length == 8192) throw new IOException("FTP command line too long.");
+                line.Append(next[0]);
+            }
+            return line.Length > 0 ? line.ToString() : null;
         }
 
         /// <summary>
