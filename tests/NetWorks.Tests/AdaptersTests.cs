@@ -180,6 +180,30 @@ namespace NetWorks.Tests
             Assert.Equal("netsh wlan delete profile name=LabNet interface=Bob's Wi-Fi", lines.Single());
         }
 
+        [Fact]
+        public async Task Service_ListsWifiChoicesFromSavedProfilesAndNetworksInRange()
+        {
+            // The stand-in prints this for both netsh calls; each parser takes only its own lines.
+            var output = Path.Combine(TestEnvironment.Root, "wlan-" + Guid.NewGuid().ToString("N") + ".txt");
+            File.WriteAllText(output, string.Join("\r\n",
+                "    All User Profile     : Office",
+                "SSID 1 : Guest",
+                "    Network type            : Infrastructure",
+                "    Authentication          : Open",
+                "SSID 2 : ",
+                "    Network type            : Infrastructure",
+                "    Authentication          : WPA2-Personal",
+                ""));
+            List<WifiNetworkChoice> choices = null;
+            Environment.SetEnvironmentVariable("NW_CMD_OUTPUT", output);
+            try { await RecordCommandsAsync(async svc => choices = await svc.GetWifiNetworkChoicesAsync("Wi-Fi")); }
+            finally { Environment.SetEnvironmentVariable("NW_CMD_OUTPUT", null); }
+
+            // The hidden network's empty SSID is left out, not taken from the line after it.
+            Assert.Equal(new[] { "Guest", "Office" }, choices.Select(c => c.Ssid));
+            Assert.True(choices[0].IsOpen);
+        }
+
         // ── Presets ─────────────────────────────────────────────────────────────────────────
 
         private static PresetService FreshPresetService()

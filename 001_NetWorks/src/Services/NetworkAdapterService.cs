@@ -688,9 +688,11 @@ namespace NetWorks.Services
             // Each match runs from an "SSID n :" header to the first Authentication line before
             // the next header. The negative lookahead keeps one network from taking a later
             // network's Authentication line, and Singleline lets "." cross the lines in between. A
-            // network with no Authentication line before the next header is not matched.
+            // network with no Authentication line before the next header is not matched. Only
+            // spaces and tabs may follow the header's colon, so a hidden network's empty SSID
+            // stays empty instead of taking the next line.
             var nearby = networksResult.Success
-                ? Regex.Matches(networksResult.Output, @"SSID\s+\d+\s*:\s*(.+?)\r?\n(?:(?!SSID\s+\d+\s*:).)*?Authentication\s*:\s*(.+?)\r?\n", RegexOptions.Singleline)
+                ? Regex.Matches(networksResult.Output, @"SSID\s+\d+\s*:[ \t]*(.*?)\r?\n(?:(?!SSID\s+\d+\s*:).)*?Authentication\s*:\s*(.+?)\r?\n", RegexOptions.Singleline)
                     .Select(m => (Ssid: m.Groups[1].Value.Trim(), Authentication: m.Groups[2].Value.Trim()))
                     .Where(n => !string.IsNullOrWhiteSpace(n.Ssid))
                     .ToList()

@@ -36,6 +36,10 @@ namespace NetWorks.Views
                 TerminalService.GlobalOutputReceived += OnOutputReceived;
                 PresetService.PresetApplied += OnPresetApplied;
                 PresetService.PresetSelected += OnPresetApplied;
+                // Unloaded drops the adapter subscription made in the constructor; removing it first
+                // keeps the first load from adding a second one.
+                IpEditorView.ActiveAdapterChanged -= OnActiveAdapterChanged;
+                IpEditorView.ActiveAdapterChanged += OnActiveAdapterChanged;
 
                 var browsers = _toolService.GetInstalledBrowsers();
                 BrowserSelector.ItemsSource = browsers;

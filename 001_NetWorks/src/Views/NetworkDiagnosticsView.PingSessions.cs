@@ -52,7 +52,7 @@ namespace NetWorks.Views
 
 				if (session.ProcessInstance != null)
 				{
-					try { session.ProcessInstance.Kill(); } catch { }
+					try { session.ProcessInstance.Kill(entireProcessTree: true); } catch { }
 				}
 
 				// Resets reachability and streak state so a restart begins as reachable; a failure
@@ -388,7 +388,7 @@ namespace NetWorks.Views
 					session.ProcessInstance.Dispose();
 				}
 				// No process handle, but the PID is known: force-kill the whole process tree.
-				else if (session.LastKnownProcessId.HasValue)
+				else if (session.ProcessInstance == null && session.LastKnownProcessId.HasValue)
 				{
 					// taskkill /F /T ends the recorded PID and its child processes without needing
 					// a process handle.

@@ -197,8 +197,8 @@ namespace NetWorks.Views
 
         /// <summary>
         /// Undoes the output subscriptions made in Loaded and calls StopMtr, so a hidden view no
-        /// longer reacts to ping output. It also drops the adapter-change subscription made in the
-        /// constructor.
+        /// longer reacts to ping output. It also drops the adapter-change subscription, which Loaded
+        /// makes again.
         /// </summary>
         private void NetworkDiagnosticsView_Unloaded(object sender, RoutedEventArgs e)
         {

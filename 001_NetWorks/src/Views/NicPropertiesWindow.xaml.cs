@@ -151,6 +151,11 @@ public partial class NicPropertiesWindow : Window
                 }
             }
 
+            // Reloading refreshes the checkboxes from the system, so any binding that failed to
+            // change shows its real state again. It runs before the report below because it
+            // clears the status line.
+            await LoadBindingsAsync();
+
             // For example, three toggles with one failure report "Applied 2 change(s), but 1
             // failed". The notification appears only when nothing failed and at least one change
             // succeeded, and zero changes shows neither message.
@@ -167,10 +172,6 @@ public partial class NicPropertiesWindow : Window
                     NotificationType.Success,
                     () => AppNavigation.NavigateTo("IP"));
             }
-
-            // Reloading refreshes the checkboxes from the system, so any binding that failed to
-            // change shows its real state again.
-            await LoadBindingsAsync();
         }
         catch (Exception ex)
         {
